@@ -1,0 +1,28 @@
+using System.IO;
+using System.Reflection;
+
+namespace CloudProviders.CloudHelpers
+{
+    public class ResourceManager
+    {
+        /// <summary>
+        /// Returns null when no embedded resource has that exact manifest name; the name is case
+        /// sensitive and includes the namespace.
+        /// </summary>
+        public static string GetResourceText(string resourceName)
+        {
+            Assembly _assembly = Assembly.GetExecutingAssembly();
+            Stream resource = _assembly.GetManifestResourceStream(resourceName);
+            if (resource != null)
+            {
+                using (StreamReader reader = new StreamReader(resource))
+                {
+                    string fileContents = reader.ReadToEnd();
+                    return fileContents;
+                }
+            }
+            else
+                return null;
+        }
+    }
+}

@@ -1,0 +1,290 @@
+using CloudProviders.FTP.Misc;
+using CloudProviders.Interfaces;
+using Google.Apis.Drive.v3.Data;
+using Google.Apis.Upload;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using File = System.IO.File;
+
+namespace CloudProviders.FTP.Sessions
+{
+    internal class FTPUploadSession : IMAMPUploadSession
+    {
+        #region Upload Progress
+
+        private System.Threading.CancellationTokenSource uploadStopper = null;
+        private Task uploader = null;
+        public Guid SessionID { get; } = Guid.NewGuid();
+        public double UploadProgress { get; private set; } = 0;
+        private bool withFolders = false;
+        private bool isCancellingUpload = false;
+        #endregion
+
+        public FTPUploadSession(FTPProvider Provider)
+        {
+            this.Provider = Provider;
+        }
+
+        public event CloudProviderUploadStartedHandler OnUploadStarted;
+        public event CloudProviderUploadCompletedHandler OnUploadCompleted;
+        public event CloudProviderUploadCancelledHandler OnUploadCancelled;
+        public event CloudProviderUploadProgressUpdatedHandler OnUploadProgressed;
+        public event CloudProviderUploadErrorHandler OnUploadFailed;
+
+        public IMAMPCloudProvider Provider { get; private set; }
+
+        public bool IsUploading => uploader != null;
+
+        /// <summary>
+        /// A second call made while a cancel is in progress, or a call when nothing is uploading,
+        /// returns at once. The wait ends only when Upload clears uploadStopper after its task
+        /// ends.
+        /// </summary>
+        public async Task CancelUpload()
+        {
+            if (isCancellingUpload) return;
+            if (!IsUploading) return;
+            isCancellingUpload = true;
+            if (uploadStopper != null)
+            {
+                uploadStopper.Cancel();
+                Task waiter = new Task(() =>
+                {
+                    while (uploadStopper != null) Thread.Sleep(10);
+                });
+                waiter.Start();
+                await waiter;
+            }
+            UploadProgress = 0;
+            OnUploadCancelled?.Invoke(this);
+            isCancellingUpload = false;
+        }
+
+        #region Upload
+
+        /// <summary>
+        /// Uploads a File.
+        /// </summary>
+        public async Task<CloudMeta?> UploadFile(string localOrigin, string remoteDestination, Action<decimal> progressCallback = null)
+        {
+            long sizefile = new FileInfo(localOrigin).Length;
+            string filename = Path.GetFileName(localOrigin);
+            Google.Apis.Drive.v3.Data.File fileMetadata = new Google.Apis.Drive.v3.Data.File()
+            {
+                Name = filename,
+                Description = "Cloudhost file",
+                MimeType = "application/x-zip-compressed"
+            };
+
+            System.IO.FileStream stream = new System.IO.FileStream(localOrigin, System.IO.FileMode.Open);
+            Google.Apis.Drive.v3.FilesResource.CreateMediaUpload request = ((Google.Apis.Drive.v3.DriveService)Provider.GetCloudService()).Files.Create(fileMetadata, stream, @"application/x-zip-compressed");
+            request.Fields = "*";
+            // 262144 bytes is 256 KiB, a multiple of the 256 KiB unit that resumable uploads
+            // require for every chunk but the last.
+            request.ChunkSize = 262144;
+            // File size is read once before the upload, so progress is measured against the length
+            // at the start.
+            request.ProgressChanged += (Google.Apis.Upload.IUploadProgress IUploadProgress) => Request_ProgressChanged1(IUploadProgress, sizefile, progressCallback);
+            await Task.Run(() => request.UploadAsync());
+            Google.Apis.Drive.v3.Data.File res = request.ResponseBody;
+
+            try
+            {
+
+                CloudMeta meta = new CloudMeta();
+                meta.ID = res.Id;
+                meta.FileName = res.Name;
+                meta.Path = remoteDestination.GetDirectoryFromRemoteFilepath();
+                meta.Hash = res.GetHashCode().ToString();
+                meta.Size = (ulong?)res.Size;
+
+                return meta;
+            }
+            catch { }
+            return null;
+
+        }
+        /// <summary>
+        /// percentage = BytesSent / size * 100. For example, 524288 of 1,048,576 bytes gives 50. A
+        /// zero-length file makes this a decimal division by zero, which throws.
+        /// </summary>
+        private void Request_ProgressChanged1(IUploadProgress obj, long sizefile, Action<decimal> progressCallback = null)
+        {
+            decimal n = (decimal)obj.BytesSent / sizefile;
+            decimal percentage = n * 100;
+            double k = (obj.BytesSent * 100);
+            System.Diagnostics.Debug.WriteLine("d:\\date.txt", DateTime.Now.ToString("hh:mm:ss.fff") + obj.Status.ToString() + " - " + obj.BytesSent.ToString() + "____" + k.ToString("0.00") + Environment.NewLine);
+            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("hh:mm:ss.fff") + obj.Status.ToString() + " - " + obj.BytesSent.ToString() + "____" + k.ToString() + "<br>");
+            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("hh:mm:ss.fff") + obj.Status.ToString() + " - " + obj.BytesSent.ToString() + "____" + k.ToString() + "<br>");
+            if (progressCallback != null)
+            {
+                progressCallback(percentage);
+            }
+        }
+
+
+        /// <summary>
+        /// Uploads a local file or all files of a local folder to remote.
+        /// </summary>
+        public async Task<bool> Upload(string localOrigin, string remoteDestination)
+        {
+            #region Check Upload Validity/
+            if (IsUploading)
+            {
+                OnUploadFailed?.Invoke(this, new CloudUploadException("There is already an upload active."));
+                return false;
+            }
+
+            // When AuthOnError is set, one re-authentication is tried before failing.
+            if (await Provider.IsLoggedIn() == false)
+            {
+                if (Provider.AuthOnError == true)
+                {
+                    await Provider.Auth();
+                    if (await Provider.IsLoggedIn() == false)
+                    {
+                        OnUploadFailed?.Invoke(this, new CloudUploadException("User is not authenticated."));
+                        return false;
+                    }
+                }
+                else
+                {
+                    OnUploadFailed?.Invoke(this, new CloudUploadException("User is not authenticated."));
+                    return false;
+                }
+            }
+
+            OnUploadStarted?.Invoke(this);
+            #endregion
+            // The remote folder is created before the worker starts, and only when withFolders is
+            // set.
+            if (withFolders == true)
+            {
+                remoteDestination = remoteDestination.FormatRemotePath();
+                remoteDestination = remoteDestination.ToBRIDATIAFolder();
+                await Provider.CreateFolder(remoteDestination);
+            }
+
+
+
+            
+            Exception lastError = null;
+            List<CloudMeta> meta = new List<CloudMeta>();
+            uploadStopper = new CancellationTokenSource();
+            uploader = new Task(() =>
+            {
+                UploadProgress = 0;
+
+                try
+                {
+                    uploadStopper.Token.ThrowIfCancellationRequested();
+                    
+                    if (File.Exists(localOrigin))
+                    {
+                        if (Provider.IsSameFile(localOrigin, remoteDestination + "/" + Path.GetFileName(localOrigin)).Result == false)
+                        {
+                            Debug.WriteLine("Uploading '" + localOrigin + "'...");
+                            // Throwing from the progress callback is how cancellation reaches a
+                            // single-file upload that is already in flight.
+                            CloudMeta? result = UploadFile(localOrigin, remoteDestination, (prog) =>
+                            {
+                                uploadStopper.Token.ThrowIfCancellationRequested();
+                                UploadProgress = System.Convert.ToDouble(Decimal.Round(prog, 2));
+                                OnUploadProgressed?.Invoke(this, (decimal)UploadProgress);
+                            }).Result;
+                            Debug.WriteLine("Uploaded '" + localOrigin + "'.");
+                            if (result != null)
+                                meta.Add(result.Value);
+
+                            OnUploadProgressed?.Invoke(this, 100);
+                        }
+                        else
+                            Debug.WriteLine("File '" + localOrigin + " already exists remotely.'");
+                    }
+                    else if (Directory.Exists(localOrigin))
+                    {
+                        DirectoryInfo directories = new DirectoryInfo(localOrigin);
+                        // The list is taken once up front. Files removed afterwards are skipped by
+                        // the Exists check, and they still count in the total used for progress.
+                        FileInfo[] FilesInDir = directories.GetFiles("*", System.IO.SearchOption.AllDirectories);
+                        var i = 0;
+                        foreach (FileInfo file in FilesInDir)
+                        {
+                            if (!file.Exists)
+                            {
+                                continue;
+
+                            }
+                            // The remote folder mirrors the file's local subfolder relative to
+                            // localOrigin, appended to remoteDestination.
+                            var j = remoteDestination + $"{Path.GetDirectoryName(file.FullName)}\\".LocalToRemote(localOrigin);
+                            var filef = $@"{j}/{file.Name}".FormatRemotePath();
+                            if (Provider.IsSameFile(file.FullName, filef).Result == false)
+                            {
+                                Debug.WriteLine($"{file.FullName} || '{filef}'");
+                                Debug.WriteLine("Uploading '" + file.FullName + "'...");
+                                var vv = j.FormatRemotePath();
+
+                                CloudMeta? result = UploadFile(file.FullName, vv, (prog) =>
+                                {
+                                }).Result;
+                                if (result != null)
+                                    meta.Add(result.Value);
+                                Debug.WriteLine("Uploaded '" + file.FullName + "'.");
+                            }
+                            else
+                                Debug.WriteLine("File '" + file.FullName + " already exists remotely.'");
+
+                            // Progress counts files, not bytes, rounded to 2 places. With 3 files
+                            // it reports 33.33, 66.67 and 100. The counter advances for skipped
+                            // files too.
+                            UploadProgress = Convert.ToDouble(Decimal.Round((Decimal)((Decimal)100 / FilesInDir.Length * ++i), 2));
+                            OnUploadProgressed?.Invoke(this, (decimal)UploadProgress);
+                        }
+                    }
+                    else
+                    {
+                        throw new CloudUploadException("The local file/folder doesn't exist.");
+                    }
+
+                    UploadProgress = 100;
+                }
+                catch (Exception e)
+                {
+                    // Cancellation exceptions caught here are later treated as success rather than
+                    // failure.
+                    lastError = e;
+                }
+            }, uploadStopper.Token);
+            uploader.Start();
+            await uploader;
+            uploader = null;
+            uploadStopper = null;
+
+            //Wait for locking.
+            await Task.Run(() =>
+            {
+                while (isCancellingUpload) Thread.Sleep(100);
+            });
+
+            if (lastError != null)
+            {
+                if (!(lastError is OperationCanceledException) && !(lastError is TaskCanceledException))
+                {
+                    OnUploadFailed?.Invoke(this, new CloudUploadException(lastError.Message));
+                    Debug.WriteLine(lastError);
+                    return false;
+                }
+            }
+            OnUploadCompleted?.Invoke(this, meta);
+            return true;
+        }
+        #endregion
+
+    }
+
+}
