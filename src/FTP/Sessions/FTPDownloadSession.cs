@@ -8,7 +8,7 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using CloudProviders.FTP.Misc;
+using FluentFTP;
 using System.Web;
 
 namespace CloudProviders.FTP.Sessions
@@ -76,14 +76,9 @@ namespace CloudProviders.FTP.Sessions
             int chunkSize = (1024 * 1024) * 1 / 4;
 
             string fileResponseId = Provider.GetFileIDRemote(origin).Result;
-            DriveService service = (DriveService)Provider.GetCloudService();
+            FtpClient service = (FtpClient)Provider.GetCloudService();
 
-            FilesResource.GetRequest fileRequest = service.Files.Get(fileResponseId);
-            fileRequest.Fields = "*";
-            Google.Apis.Drive.v3.Data.File fileResponse = fileRequest.Execute();
-            var exportRequest = service.Files.Export(fileResponse.Id, "application/x-zip-compressed");
-            Google.Apis.Drive.v3.FilesResource.GetRequest requestxx = service.Files.Get(fileResponseId);
-            System.IO.MemoryStream streamxx = new System.IO.MemoryStream();
+            FtpListItem fileResponse = service.GetObjectInfo(fileResponseId);
 
 
 
@@ -110,31 +105,31 @@ namespace CloudProviders.FTP.Sessions
             // file is cut down by SetLength rather than left with stale trailing bytes.
             await using (System.IO.FileStream file = new System.IO.FileStream(fileSave, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite))
             {
-                file.SetLength(fileResponse.Size.Value);
+                file.SetLength(fileResponse.Size);
                 // This always adds one chunk, even when the size divides evenly. For example,
                 // 1,000,000 bytes gives 3 + 1 = 4 chunks, and 524288 bytes gives 2 + 1 = 3, the
                 // last one being an empty range.
                 long? chunks = fileResponse.Size / chunkSize + 1;
                 long index = 0;
+                // The file comes over one FTP data stream, read one chunk at a time.
+                using System.IO.Stream remote = service.OpenRead(fileResponseId);
+                byte[] buffer = new byte[chunkSize];
                 while (index < chunks)
                 {
                     // Cancellation is checked once per chunk, so a cancel takes effect only
                     // between chunk requests, never in the middle of one.
                     downloadStopper.Token.ThrowIfCancellationRequested();
 
-                    HttpRequestMessage request = exportRequest.CreateRequest();
-
                     Debug.WriteLine("Chunk: " + index + "/" + chunks);
                     // Ranges are inclusive at both ends. Chunk 1 covers bytes 262144 to 524287.
                     long from = index * chunkSize;
                     long to = from + chunkSize - 1;
-                    var newValRange = new System.Net.Http.Headers.RangeHeaderValue(from, to);
 
                     var varOrigin = System.IO.SeekOrigin.Begin;
-                    // The stream is positioned first because DownloadRange writes at the stream's
+                    // The stream is positioned first because the chunk is written at the stream's
                     // current position.
                     file.Seek(from, varOrigin);
-                    requestxx.DownloadRange(file, newValRange);
+                    file.Write(buffer, 0, remote.ReadAtLeast(buffer, (int)(to - from + 1), throwOnEndOfStream: false));
 
                     // Progress is reported before the chunk counter advances, so it reaches
                     // 100/chunks * (chunks - 1), not 100, inside this loop. With 4 chunks it
@@ -148,7 +143,6 @@ namespace CloudProviders.FTP.Sessions
                 {
                     CloudMeta meta = new CloudMeta();
                     meta.ID = fileResponseId;
-                    meta.Hash = fileResponse.Sha256Checksum;
                     meta.Path = origin.GetDirectoryFromRemoteFilepath();
                     meta.FileName = origin.GetRemoteFilename();
                     meta.Size = (ulong?)fileResponse.Size;
@@ -248,8 +242,9 @@ namespace CloudProviders.FTP.Sessions
                 }
                 catch (Exception e)
                 {
-                    // Errors inside the worker, cancellation included, are only written to debug
-                    // output here.
+                    // Errors inside the worker, cancellation included, are kept in lastError and
+                    // written to debug output here.
+                    lastError = e;
                     Debug.WriteLine(e);
                 }
             }, downloadStopper.Token);

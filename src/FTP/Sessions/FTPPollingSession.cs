@@ -1,5 +1,5 @@
+using CloudProviders.CloudHelpers;
 using CloudProviders.FTP.Core;
-using CloudProviders.FTP.Misc;
 using CloudProviders.Interfaces;
 using System;
 using System.Threading;
@@ -82,6 +82,63 @@ namespace CloudProviders.FTP.Sessions
             RemoteDirectory = remoteDirectory;
             RemoteDirectory = RemoteDirectory.FormatRemotePath();
             RemoteDirectory = RemoteDirectory.ToBRIDATIAFolder();
+
+            // A baseline already kept for this folder is reused.
+            if (FTPDeltaLinkCache.Load(RemoteDirectory) == null)
+                ListingPoller.Rebuild<FTPDeltaLinkCache>(Provider, RemoteDirectory);
+
+            isChecking = true;
+            isResetRequested = false;
+            ignoreNextUpdate = false;
+            DateTime timeout = DateTime.MinValue;
+
+            // Runs as OneDrivePollingSession's checker does, comparing listings in place of a delta link.
+            updateChecker = new Thread(() =>
+            {
+                Status = PollingSessionStatus.Running;
+                while (isChecking)
+                {
+                    try
+                    {
+                        if (isResetRequested)
+                        {
+                            ListingPoller.Rebuild<FTPDeltaLinkCache>(Provider, RemoteDirectory);
+                            isResetRequested = false;
+                        }
+                        if (DateTime.Now < timeout)
+                        {
+                            Thread.Sleep(200);
+                            continue;
+                        }
+                        timeout = DateTime.Now + TimeSpan.FromMilliseconds(Math.Max(PollingInterval, 3000));
+                        if (Status == PollingSessionStatus.Paused)
+                            continue;
+
+                        ListingPoller.Poll<FTPDeltaLinkCache>(Provider, RemoteDirectory, LocalDirectory, (changes, locale_changes, deletedFiles) =>
+                        {
+                            // An ignored update moves the baseline on unreported; with no handler it moves on too.
+                            if (ignoreNextUpdate)
+                            {
+                                ignoreNextUpdate = false;
+                                return true;
+                            }
+                            return OnFilesUpdated?.Invoke(changes, locale_changes, deletedFiles) ?? true;
+                        });
+                    }
+                    catch (Exception e)
+                    {
+                        System.Diagnostics.Debug.WriteLine(e);
+                        Thread.Sleep(1000);
+                    }
+                    if (!isChecking) break;
+                    Status = PollingSessionStatus.Running;
+                }
+                isChecking = false;
+                if (Status == PollingSessionStatus.Stopping)
+                    Status = PollingSessionStatus.Stopped;
+            });
+            updateChecker.IsBackground = true;
+            updateChecker.Start();
         }
     }
 }

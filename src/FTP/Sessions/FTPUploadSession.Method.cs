@@ -1,7 +1,5 @@
-using CloudProviders.FTP.Misc;
 using CloudProviders.Interfaces;
-using Google.Apis.Drive.v3.Data;
-using Google.Apis.Upload;
+using FluentFTP;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -73,30 +71,21 @@ namespace CloudProviders.FTP.Sessions
         {
             long sizefile = new FileInfo(localOrigin).Length;
             string filename = Path.GetFileName(localOrigin);
-            Google.Apis.Drive.v3.Data.File fileMetadata = new Google.Apis.Drive.v3.Data.File()
-            {
-                Name = filename,
-                Description = "Cloudhost file",
-                MimeType = "application/x-zip-compressed"
-            };
+            // The file's path on the server, below the base directory; missing folders are made.
+            string remoteFile = Provider.GetFileIDRemote(remoteDestination + "/" + filename).Result;
+            FtpClient client = (FtpClient)Provider.GetCloudService();
 
-            System.IO.FileStream stream = new System.IO.FileStream(localOrigin, System.IO.FileMode.Open);
-            Google.Apis.Drive.v3.FilesResource.CreateMediaUpload request = ((Google.Apis.Drive.v3.DriveService)Provider.GetCloudService()).Files.Create(fileMetadata, stream, @"application/x-zip-compressed");
-            request.Fields = "*";
-            // 262144 bytes is 256 KiB, a multiple of the 256 KiB unit that resumable uploads
-            // require for every chunk but the last.
-            request.ChunkSize = 262144;
+            using System.IO.FileStream stream = new System.IO.FileStream(localOrigin, System.IO.FileMode.Open);
             // File size is read once before the upload, so progress is measured against the length
             // at the start.
-            request.ProgressChanged += (Google.Apis.Upload.IUploadProgress IUploadProgress) => Request_ProgressChanged1(IUploadProgress, sizefile, progressCallback);
-            await Task.Run(() => request.UploadAsync());
-            Google.Apis.Drive.v3.Data.File res = request.ResponseBody;
+            client.UploadStream(stream, remoteFile, FtpRemoteExists.Overwrite, true, (FtpProgress progress) => Request_ProgressChanged1(progress, sizefile, progressCallback));
+            FtpListItem res = client.GetObjectInfo(remoteFile);
 
             try
             {
 
                 CloudMeta meta = new CloudMeta();
-                meta.ID = res.Id;
+                meta.ID = res.FullName;
                 meta.FileName = res.Name;
                 meta.Path = remoteDestination.GetDirectoryFromRemoteFilepath();
                 meta.Hash = res.GetHashCode().ToString();
@@ -109,17 +98,17 @@ namespace CloudProviders.FTP.Sessions
 
         }
         /// <summary>
-        /// percentage = BytesSent / size * 100. For example, 524288 of 1,048,576 bytes gives 50. A
+        /// percentage = TransferredBytes / size * 100. For example, 524288 of 1,048,576 bytes gives 50. A
         /// zero-length file makes this a decimal division by zero, which throws.
         /// </summary>
-        private void Request_ProgressChanged1(IUploadProgress obj, long sizefile, Action<decimal> progressCallback = null)
+        private void Request_ProgressChanged1(FtpProgress obj, long sizefile, Action<decimal> progressCallback = null)
         {
-            decimal n = (decimal)obj.BytesSent / sizefile;
+            decimal n = (decimal)obj.TransferredBytes / sizefile;
             decimal percentage = n * 100;
-            double k = (obj.BytesSent * 100);
-            System.Diagnostics.Debug.WriteLine("d:\\date.txt", DateTime.Now.ToString("hh:mm:ss.fff") + obj.Status.ToString() + " - " + obj.BytesSent.ToString() + "____" + k.ToString("0.00") + Environment.NewLine);
-            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("hh:mm:ss.fff") + obj.Status.ToString() + " - " + obj.BytesSent.ToString() + "____" + k.ToString() + "<br>");
-            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("hh:mm:ss.fff") + obj.Status.ToString() + " - " + obj.BytesSent.ToString() + "____" + k.ToString() + "<br>");
+            double k = (obj.TransferredBytes * 100);
+            System.Diagnostics.Debug.WriteLine("d:\\date.txt", DateTime.Now.ToString("hh:mm:ss.fff") + obj.Progress.ToString() + " - " + obj.TransferredBytes.ToString() + "____" + k.ToString("0.00") + Environment.NewLine);
+            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("hh:mm:ss.fff") + obj.Progress.ToString() + " - " + obj.TransferredBytes.ToString() + "____" + k.ToString() + "<br>");
+            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("hh:mm:ss.fff") + obj.Progress.ToString() + " - " + obj.TransferredBytes.ToString() + "____" + k.ToString() + "<br>");
             if (progressCallback != null)
             {
                 progressCallback(percentage);

@@ -1,3 +1,4 @@
+using CloudProviders.CloudHelpers;
 using CloudProviders.GoogleDrive.Core;
 using CloudProviders.GoogleDrive.Misc;
 using CloudProviders.Interfaces;
@@ -87,5 +88,62 @@ public class GoogleDrivePollingSession
         // Normalised first, then rooted under the app folder, so a relative path ends up under it.
         RemoteDirectory = RemoteDirectory.FormatRemotePath();
         RemoteDirectory = RemoteDirectory.ToBRIDATIAFolder();
+
+        // A baseline already kept for this folder is reused.
+        if (GoogleDriveDeltaLinkCache.Load(RemoteDirectory) == null)
+            ListingPoller.Rebuild<GoogleDriveDeltaLinkCache>(Provider, RemoteDirectory);
+
+        isChecking = true;
+        isResetRequested = false;
+        ignoreNextUpdate = false;
+        DateTime timeout = DateTime.MinValue;
+
+        // Runs as OneDrivePollingSession's checker does, comparing listings in place of a delta link.
+        updateChecker = new Thread(() =>
+        {
+            Status = PollingSessionStatus.Running;
+            while (isChecking)
+            {
+                try
+                {
+                    if (isResetRequested)
+                    {
+                        ListingPoller.Rebuild<GoogleDriveDeltaLinkCache>(Provider, RemoteDirectory);
+                        isResetRequested = false;
+                    }
+                    if (DateTime.Now < timeout)
+                    {
+                        Thread.Sleep(200);
+                        continue;
+                    }
+                    timeout = DateTime.Now + TimeSpan.FromMilliseconds(Math.Max(PollingInterval, 3000));
+                    if (Status == PollingSessionStatus.Paused)
+                        continue;
+
+                    ListingPoller.Poll<GoogleDriveDeltaLinkCache>(Provider, RemoteDirectory, LocalDirectory, (changes, locale_changes, deletedFiles) =>
+                    {
+                        // An ignored update moves the baseline on unreported; with no handler it moves on too.
+                        if (ignoreNextUpdate)
+                        {
+                            ignoreNextUpdate = false;
+                            return true;
+                        }
+                        return OnFilesUpdated?.Invoke(changes, locale_changes, deletedFiles) ?? true;
+                    });
+                }
+                catch (Exception e)
+                {
+                    System.Diagnostics.Debug.WriteLine(e);
+                    Thread.Sleep(1000);
+                }
+                if (!isChecking) break;
+                Status = PollingSessionStatus.Running;
+            }
+            isChecking = false;
+            if (Status == PollingSessionStatus.Stopping)
+                Status = PollingSessionStatus.Stopped;
+        });
+        updateChecker.IsBackground = true;
+        updateChecker.Start();
     }
 }

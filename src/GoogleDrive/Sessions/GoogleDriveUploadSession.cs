@@ -87,11 +87,14 @@ namespace CloudProviders.GoogleDrive.Sessions
             // Here we upload Drive metadata of the file.
             string filename = System.IO.Path.GetFileName(localOrigin);
 
+            // The file goes into the remote destination folder, which is made first if missing.
+            await Provider.CreateFolder(remoteDestination);
             File fileMetadata = new File()
             {
                 Name = filename,
                 Description = "Cloudhost file",
                 MimeType = "application/x-zip-compressed",
+                Parents = new List<string> { await Provider.GetFileIDRemote(remoteDestination) },
             };
 
             // Next we establish the media stream

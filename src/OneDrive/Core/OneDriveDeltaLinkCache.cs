@@ -30,7 +30,7 @@ namespace CloudProviders.OneDrive.Core
 
         /// <summary>
         /// Directory of the cache container if one is set, otherwise the folder of this assembly;
-        /// always ends in a backslash so a file name can be appended directly.
+        /// always ends in a directory separator so a file name can be appended directly.
         /// </summary>
         public static string CacheFilePath
         {
@@ -46,7 +46,7 @@ namespace CloudProviders.OneDrive.Core
                         Directory.CreateDirectory(path);
                 }
                 catch { /*Ignore*/ }
-                if (!path.EndsWith("\\")) path += "\\";
+                if (!path.EndsWith(Path.DirectorySeparatorChar)) path += Path.DirectorySeparatorChar;
                 return path;
             }
         }

@@ -134,7 +134,7 @@ namespace CloudProviders.OneDrive.Sessions
                 //Handle destination
                 if (File.Exists(destination)) destination = Path.GetDirectoryName(destination);
                 if (!Directory.Exists(destination)) Directory.CreateDirectory(destination);
-                if (!destination.EndsWith(@"\")) destination += @"\";
+                if (!destination.EndsWith(Path.DirectorySeparatorChar)) destination += Path.DirectorySeparatorChar;
                 destination += item.Name;
 
                 // Files up to DefaultChunkSize are streamed in one copy; larger ones are read
@@ -307,6 +307,7 @@ namespace CloudProviders.OneDrive.Sessions
                 {
                     // Exceptions, cancellation included, end the task here, so awaiting it does
                     // not throw for them.
+                    lastError = e;
                     Debug.WriteLine(e);
                 }
 

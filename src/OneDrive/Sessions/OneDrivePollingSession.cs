@@ -172,6 +172,8 @@ namespace CloudProviders.OneDrive.Sessions
                 //(re)Populate the FilePollingCache.
                 if (reset || !await IsValidDeltaLink(deltaLink))
                 {
+                    // A rebuild starts empty, so files deleted since the cache was saved drop out.
+                    result = new List<string>();
                     var delta = await GetInitialDeltaCollection(remoteDir);
                     if (delta == null)
                     {
