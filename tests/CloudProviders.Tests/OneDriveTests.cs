@@ -49,4 +49,117 @@ public class OneDriveTests(Services services)
         var e = Assert.Throws<ArgumentNullException>(() => new OneDriveProvider(config));
         Assert.Contains("AppID", e.ParamName);
     }
+
+    [Fact]
+    public async Task DownloadsAFileInChunksAndSkipsItWhenUnchanged()
+    {
+        byte[] data = Services.RandomBytes(300_000);
+        Services.Write(AppPath("single"), "big.bin", data);
+        GlobalCloudConfig.DownloadChunkSize = 64 * 1024;
+        var session = (await SignedIn()).CreateDownloadSession();
+        GlobalCloudConfig.DownloadChunkSize = 1024 * 1024;
+        var progress = new List<decimal>();
+        bool completed = false;
+        session.OnDownloadProgressed += (_, p) => progress.Add(p);
+        session.OnDownloadCompleted += (_, _) => completed = true;
+        string local = Services.NewLocalFolder();
+
+        Assert.True(await session.Download("single/big.bin", local));
+        Assert.Equal(data, File.ReadAllBytes(local + "big.bin"));
+        Assert.True(completed);
+        Assert.True(progress.Count > 2, "the chunked path reports progress per chunk");
+        Assert.Equal(100, progress.Last());
+
+        progress.Clear();
+        Assert.True(await session.Download("single/big.bin", local));
+        Assert.Equal(new decimal[] { 100 }, progress);
+    }
+
+    [Fact]
+    public async Task DownloadsAFolderWithItsSubfolders()
+    {
+        Services.Write(AppPath("tree"), "a.txt", new byte[] { 1, 2 });
+        Services.Write(AppPath("tree"), "sub/b.txt", new byte[] { 3 });
+        var session = (await SignedIn()).CreateDownloadSession();
+        string local = Services.NewLocalFolder();
+
+        Assert.True(await session.Download("tree", local));
+        Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(Path.Combine(local, "a.txt")));
+        Assert.Equal(new byte[] { 3 }, File.ReadAllBytes(Path.Combine(local, "sub", "b.txt")));
+    }
+
+    [Fact]
+    public async Task AMissingRemotePathOrAnEmptyDestinationFails()
+    {
+        var session = (await SignedIn()).CreateDownloadSession();
+        var errors = new List<string>();
+        session.OnDownloadFailed += (_, e) => errors.Add(e.Message);
+
+        Assert.False(await session.Download("nothing/here.txt", Services.NewLocalFolder()));
+        Assert.False(await session.Download("single", ""));
+        Assert.Equal(2, errors.Count);
+        Assert.Equal("The Local Destination cannot be null or Empty.", errors[1]);
+    }
+
+    [Fact]
+    public async Task PollingReportsAddedChangedAndDeletedFiles()
+    {
+        Services.Write(AppPath("docs"), "changed.txt", new byte[] { 1 });
+        Services.Write(AppPath("docs"), "deleted.txt", new byte[] { 2 });
+        string local = Services.NewLocalFolder();
+        Services.Write(local, "docs/changed.txt", new byte[] { 1 });
+        var session = new OneDrivePollingSession(await SignedIn()) { PollingInterval = 0 };
+        var updates = new List<(List<string> Changes, List<string> Added, List<string> Deleted)>();
+        session.OnFilesUpdated += (changes, locale_changes, deletedFiles) =>
+        {
+            lock (updates) updates.Add((changes, locale_changes, deletedFiles));
+            return true;
+        };
+        OneDriveDeltaLinkCache.Clear();
+
+        await session.Start(local, "docs");
+        Services.Write(AppPath("docs"), "added.txt", new byte[] { 3 });
+        Services.Write(AppPath("docs"), "changed.txt", new byte[] { 4, 4 });
+        File.Delete(AppPath("docs/deleted.txt"));
+
+        Assert.True(Services.WaitFor(() => updates.Count > 0));
+        Assert.Equal(new[] { "/Apps/TestApp/docs/changed.txt" }, updates[0].Changes);
+        Assert.Equal(new[] { "/Apps/TestApp/docs/added.txt" }, updates[0].Added);
+        Assert.Equal(new[] { "/Apps/TestApp/docs/deleted.txt" }, updates[0].Deleted);
+        // The handler's true moved the baseline: the next polls bring nothing, and the cached list
+        // holds each remote file once.
+        Thread.Sleep(4000);
+        Assert.Single(updates);
+        var cached = OneDriveDeltaLinkCache.Load(session.RemoteDirectory).Item2;
+        Assert.Equal(new[] { "/Apps/TestApp/docs/added.txt", "/Apps/TestApp/docs/changed.txt" }, cached.Order());
+
+        await session.Pause();
+        Services.Write(AppPath("docs"), "later.txt", new byte[] { 5 });
+        Thread.Sleep(4000);
+        Assert.Single(updates);
+
+        await session.Resume();
+        await session.Stop();
+        Assert.Equal(PollingSessionStatus.Stopped, session.Status);
+    }
+
+    [Fact]
+    public void TheDeltaLinkCacheKeepsTheLinkEncrypted()
+    {
+        const string link = "http://127.0.0.1/delta?token=secret-link";
+        OneDriveDeltaLinkCache.Clear();
+        Assert.False(OneDriveDeltaLinkCache.Exist("/cached"));
+
+        OneDriveDeltaLinkCache.Save("/cached", link, new List<string> { "/cached/a.txt", "/cached/b.txt" });
+        Assert.True(OneDriveDeltaLinkCache.Exist("/cached"));
+        var loaded = OneDriveDeltaLinkCache.Load("/cached");
+        Assert.Equal(link, loaded.Item1);
+        Assert.Equal(new[] { "/cached/a.txt", "/cached/b.txt" }, loaded.Item2);
+        foreach (string file in Directory.GetFiles(OneDriveDeltaLinkCache.CacheFilePath, ".oddl.*"))
+            Assert.DoesNotContain("secret-link", File.ReadAllText(file));
+
+        OneDriveDeltaLinkCache.Clear("/cached");
+        Assert.False(OneDriveDeltaLinkCache.Exist("/cached"));
+        Assert.Null(OneDriveDeltaLinkCache.Load("/cached"));
+    }
 }
