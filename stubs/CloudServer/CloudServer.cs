@@ -28,7 +28,10 @@ public static class CloudServer
         string root = Path.GetFullPath(folder);
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        // The Google client gzips the JSON it sends.
+        builder.Services.AddRequestDecompression();
         var app = builder.Build();
+        app.UseRequestDecompression();
         var deltas = new List<(string Scope, Dictionary<string, (long, DateTime)> Files)>();
         var uploads = new Dictionary<string, (string Path, string Temp)>();
 
@@ -79,7 +82,7 @@ public static class CloudServer
             var file = new Dictionary<string, object>
             {
                 ["kind"] = "drive#file", ["id"] = Id(rel), ["name"] = Path.GetFileName(full), ["parents"] = new[] { Id(Parent(rel)) },
-                ["modifiedTime"] = File.GetLastWriteTimeUtc(full).ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'"),
+                ["modifiedTime"] = File.GetLastWriteTimeUtc(full).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
                 ["mimeType"] = Directory.Exists(full) ? FolderMimeType : "application/octet-stream"
             };
             if (File.Exists(full))

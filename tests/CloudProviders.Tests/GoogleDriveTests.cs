@@ -1,0 +1,147 @@
+using CloudProviders.GoogleDrive;
+using CloudProviders.GoogleDrive.Core;
+using CloudProviders.GoogleDrive.Sessions;
+using CloudProviders.Stubs;
+
+namespace CloudProviders.Tests;
+
+[Collection("services")]
+public class GoogleDriveTests(Services services)
+{
+    private GoogleDriveProvider Provider(string resource = "CloudProviders.GoogleDrive.Resources.client_secret.json") => new(new GoogleDriveProviderConfig
+    {
+        BaseUrl = services.Url + "/drive/v3/",
+        AuthConfig = { Resource = resource, AppName = "TestApp" }
+    });
+
+    /// <summary>A provider signed in through the stored earlier sign-in.</summary>
+    private async Task<GoogleDriveProvider> SignedIn()
+    {
+        EarlierSignIn.Google(Services.Token);
+        var provider = Provider();
+        await provider.Auth();
+        return provider;
+    }
+
+    [Fact]
+    public async Task SignsInFromTheStoredTokenAndNotWithoutItsClient()
+    {
+        Services.Write(services.CloudFolder, "gsignin/a.txt", new byte[] { 1 });
+        var provider = await SignedIn();
+        Assert.True(await provider.IsLoggedIn());
+        // The server answers 401 to any other token.
+        Assert.True(await provider.FileExistRemote("/gsignin/a.txt"));
+
+        var unknown = Provider("CloudProviders.NoSuchResource.json");
+        await Assert.ThrowsAsync<CloudAuthException>(unknown.Auth);
+        Assert.False(await unknown.IsLoggedIn());
+        var session = unknown.CreateDownloadSession();
+        string error = null;
+        session.OnDownloadFailed += (_, e) => error = e.Message;
+        Assert.False(await session.Download("/gsignin/a.txt", Services.NewLocalFolder()));
+        Assert.Equal("User is not authenticated in.", error);
+    }
+
+    [Fact]
+    public async Task DownloadsAFileInRangesAndSkipsItWhenUnchanged()
+    {
+        byte[] data = Services.RandomBytes(600_000);
+        Services.Write(services.CloudFolder, "gdown/big.bin", data);
+        var session = (await SignedIn()).CreateDownloadSession();
+        var progress = new List<decimal>();
+        session.OnDownloadProgressed += (_, p) => progress.Add(p);
+        string local = Services.NewLocalFolder();
+
+        Assert.True(await session.Download("/gdown/big.bin", local));
+        Assert.Equal(data, File.ReadAllBytes(local + "big.bin"));
+        Assert.Equal(4, progress.Count);
+        Assert.Equal(100, progress.Last());
+
+        progress.Clear();
+        Assert.True(await session.Download("/gdown/big.bin", local));
+        Assert.Equal(new decimal[] { 100 }, progress);
+    }
+
+    [Fact]
+    public async Task UploadsAFileIntoItsFolderAndSkipsItWhenUnchanged()
+    {
+        byte[] data = Services.RandomBytes(300_000);
+        string file = Services.Write(Services.NewLocalFolder(), "report.bin", data);
+        var session = (await SignedIn()).CreateUploadSession();
+        var uploaded = new List<List<CloudMeta>>();
+        session.OnUploadCompleted += (_, meta) => uploaded.Add(meta);
+
+        Assert.True(await session.Upload(file, "/backup"));
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(services.CloudFolder, "backup", "report.bin")));
+        Assert.True(await session.Upload(file, "/backup"));
+        Assert.Single(uploaded[0]);
+        Assert.Empty(uploaded[1]);
+    }
+
+    [Fact]
+    public async Task UploadsAFolderWithItsSubfolders()
+    {
+        string local = Services.NewLocalFolder();
+        Services.Write(local, "a.txt", new byte[] { 1 });
+        Services.Write(local, "sub/b.txt", new byte[] { 2 });
+        var session = (await SignedIn()).CreateUploadSession();
+
+        Assert.True(await session.Upload(local, "/gtree"));
+        Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(Path.Combine(services.CloudFolder, "gtree", "a.txt")));
+        Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(Path.Combine(services.CloudFolder, "gtree", "sub", "b.txt")));
+    }
+
+    [Fact]
+    public async Task AMissingLocalOrRemoteFileFails()
+    {
+        var provider = await SignedIn();
+        var upload = provider.CreateUploadSession();
+        string uploadError = null;
+        upload.OnUploadFailed += (_, e) => uploadError = e.Message;
+        Assert.False(await upload.Upload("/no/such/local/file.txt", "/backup"));
+        Assert.Equal("The local file/folder doesn't exist.", uploadError);
+
+        var download = provider.CreateDownloadSession();
+        string downloadError = null;
+        download.OnDownloadFailed += (_, e) => downloadError = e.Message;
+        Assert.False(await download.Download("/no/such/remote.txt", Services.NewLocalFolder()));
+        Assert.Equal("File missing on cloud provider directory.", downloadError);
+    }
+
+    [Fact]
+    public async Task PollingReportsAddedChangedAndDeletedFiles()
+    {
+        string remote = Path.Combine(services.CloudFolder, "Apps", "TestApp", "gdocs");
+        Services.Write(remote, "changed.txt", new byte[] { 1 });
+        Services.Write(remote, "deleted.txt", new byte[] { 2 });
+        string local = Services.NewLocalFolder();
+        Services.Write(local, "gdocs/changed.txt", new byte[] { 1 });
+        var session = new GoogleDrivePollingSession(await SignedIn()) { PollingInterval = 0 };
+        var updates = new List<(List<string> Changes, List<string> Added, List<string> Deleted)>();
+        session.OnFilesUpdated += (changes, locale_changes, deletedFiles) =>
+        {
+            lock (updates) updates.Add((changes, locale_changes, deletedFiles));
+            return true;
+        };
+        GoogleDriveDeltaLinkCache.Clear();
+
+        await session.Start(local, "gdocs");
+        Services.Write(remote, "added.txt", new byte[] { 3 });
+        Services.Write(remote, "changed.txt", new byte[] { 4, 4 });
+        File.Delete(Path.Combine(remote, "deleted.txt"));
+
+        Assert.True(Services.WaitFor(() => updates.Count > 0));
+        Assert.Equal(new[] { "/Apps/TestApp/gdocs/changed.txt" }, updates[0].Changes);
+        Assert.Equal(new[] { "/Apps/TestApp/gdocs/added.txt" }, updates[0].Added);
+        Assert.Equal(new[] { "/Apps/TestApp/gdocs/deleted.txt" }, updates[0].Deleted);
+
+        await session.Pause();
+        Services.Write(remote, "later.txt", new byte[] { 5 });
+        Thread.Sleep(4000);
+        Assert.Single(updates);
+
+        await session.Resume();
+        await session.Stop();
+        Assert.Equal(PollingSessionStatus.Stopped, session.Status);
+    }
+}
