@@ -1,0 +1,127 @@
+using CloudProviders.FTP;
+using CloudProviders.FTP.Core;
+using CloudProviders.FTP.Model;
+using CloudProviders.FTP.Sessions;
+
+namespace CloudProviders.Tests;
+
+[Collection("services")]
+public class FTPTests(Services services)
+{
+    private FTPProvider Provider(string password = Services.FtpPassword) => new(new FTPParameters
+    {
+        ftpProtocol = FTPType.FTP, server = "127.0.0.1", port = services.FtpPort,
+        username = Services.FtpUser, password = password, directory = "/base"
+    });
+
+    private async Task<FTPProvider> SignedIn()
+    {
+        var provider = Provider();
+        await provider.Auth();
+        return provider;
+    }
+
+    private string BasePath(string relativePath) => Path.Combine(services.FtpFolder, "base", relativePath);
+
+    [Fact]
+    public async Task ConnectsWithTheRightPasswordOnly()
+    {
+        Assert.True(await (await SignedIn()).IsLoggedIn());
+
+        var refused = Provider("wrong");
+        await Assert.ThrowsAsync<CloudAuthException>(refused.Auth);
+        Assert.False(await refused.IsLoggedIn());
+        var session = refused.CreateDownloadSession();
+        string error = null;
+        session.OnDownloadFailed += (_, e) => error = e.Message;
+        Assert.False(await session.Download("/a.txt", Services.NewLocalFolder()));
+        Assert.Equal("User is not authenticated in.", error);
+    }
+
+    [Fact]
+    public async Task DownloadsAFileAndSkipsItWhenUnchanged()
+    {
+        byte[] data = Services.RandomBytes(600_000);
+        Services.Write(BasePath("fdown"), "big.bin", data);
+        var session = (await SignedIn()).CreateDownloadSession();
+        var progress = new List<decimal>();
+        session.OnDownloadProgressed += (_, p) => progress.Add(p);
+        string local = Services.NewLocalFolder();
+
+        Assert.True(await session.Download("/fdown/big.bin", local));
+        Assert.Equal(data, File.ReadAllBytes(local + "big.bin"));
+        Assert.Equal(4, progress.Count);
+        Assert.Equal(100, progress.Last());
+
+        progress.Clear();
+        Assert.True(await session.Download("/fdown/big.bin", local));
+        Assert.Equal(new decimal[] { 100 }, progress);
+    }
+
+    [Fact]
+    public async Task UploadsAFileAndAFolderBelowTheBaseDirectory()
+    {
+        string local = Services.NewLocalFolder();
+        string file = Services.Write(local, "a.txt", new byte[] { 1 });
+        Services.Write(local, "sub/b.txt", new byte[] { 2, 2 });
+        var session = (await SignedIn()).CreateUploadSession();
+        var uploaded = new List<List<CloudMeta>>();
+        session.OnUploadCompleted += (_, meta) => uploaded.Add(meta);
+
+        Assert.True(await session.Upload(file, "/single"));
+        Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(BasePath("single/a.txt")));
+        Assert.True(await session.Upload(local, "/ftree"));
+        Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(BasePath("ftree/a.txt")));
+        Assert.Equal(new byte[] { 2, 2 }, File.ReadAllBytes(BasePath("ftree/sub/b.txt")));
+        Assert.True(await session.Upload(local, "/ftree"));
+        Assert.Equal(new[] { 1, 2, 0 }, uploaded.Select(m => m.Count));
+    }
+
+    [Fact]
+    public async Task AMissingRemoteOrLocalFileFails()
+    {
+        var provider = await SignedIn();
+        var download = provider.CreateDownloadSession();
+        string downloadError = null;
+        download.OnDownloadFailed += (_, e) => downloadError = e.Message;
+        Assert.False(await download.Download("/no/such/remote.txt", Services.NewLocalFolder()));
+        Assert.Equal("File missing on cloud provider directory.", downloadError);
+
+        var upload = provider.CreateUploadSession();
+        string uploadError = null;
+        upload.OnUploadFailed += (_, e) => uploadError = e.Message;
+        Assert.False(await upload.Upload("/no/such/local/file.txt", "/single"));
+        Assert.Equal("The local file/folder doesn't exist.", uploadError);
+    }
+
+    [Fact]
+    public async Task PollingReportsAddedChangedAndDeletedFiles()
+    {
+        string remote = BasePath("Apps/TestApp/fdocs");
+        Services.Write(remote, "changed.txt", new byte[] { 1 });
+        Services.Write(remote, "deleted.txt", new byte[] { 2 });
+        string local = Services.NewLocalFolder();
+        Services.Write(local, "fdocs/changed.txt", new byte[] { 1 });
+        var session = new FTPPollingSession(await SignedIn()) { PollingInterval = 0 };
+        var updates = new List<(List<string> Changes, List<string> Added, List<string> Deleted)>();
+        session.OnFilesUpdated += (changes, locale_changes, deletedFiles) =>
+        {
+            lock (updates) updates.Add((changes, locale_changes, deletedFiles));
+            return true;
+        };
+        FTPDeltaLinkCache.Clear();
+
+        await session.Start(local, "fdocs");
+        Services.Write(remote, "added.txt", new byte[] { 3 });
+        Services.Write(remote, "changed.txt", new byte[] { 4, 4 });
+        File.Delete(Path.Combine(remote, "deleted.txt"));
+
+        Assert.True(Services.WaitFor(() => updates.Count > 0));
+        Assert.Equal(new[] { "/Apps/TestApp/fdocs/changed.txt" }, updates[0].Changes);
+        Assert.Equal(new[] { "/Apps/TestApp/fdocs/added.txt" }, updates[0].Added);
+        Assert.Equal(new[] { "/Apps/TestApp/fdocs/deleted.txt" }, updates[0].Deleted);
+
+        await session.Stop();
+        Assert.Equal(PollingSessionStatus.Stopped, session.Status);
+    }
+}
