@@ -54,9 +54,16 @@ namespace CloudProviders.FTP
 
         public async Task<bool> FileExistRemote(string remotePath) => client.FileExists(ServerPath(remotePath));
 
+        /// <summary>
+        /// Compares sizes and the server's checksum; where the server has no checksum command,
+        /// files of the same size are compared byte for byte.
+        /// </summary>
         public async Task<bool> IsSameFile(string localFile, string remoteFile)
         {
-            return System.IO.File.Exists(localFile) && client.CompareFile(localFile, ServerPath(remoteFile)) == FtpCompareResult.Equal;
+            var result = client.CompareFile(localFile, ServerPath(remoteFile));
+            if (result == FtpCompareResult.ChecksumNotSupported)
+                return client.DownloadBytes(out byte[] remoteBytes, ServerPath(remoteFile)) && remoteBytes.AsSpan().SequenceEqual(System.IO.File.ReadAllBytes(localFile));
+            return result == FtpCompareResult.Equal;
         }
 
         public async Task CreateFolder(string remotePath) => client.CreateDirectory(ServerPath(remotePath), true);
