@@ -97,29 +97,13 @@ public class FTPTests(Services services)
     [Fact]
     public async Task PollingReportsAddedChangedAndDeletedFiles()
     {
-        string remote = BasePath("Apps/TestApp/fdocs");
-        Services.Write(remote, "changed.txt", new byte[] { 1 });
-        Services.Write(remote, "deleted.txt", new byte[] { 2 });
-        string local = Services.NewLocalFolder();
-        Services.Write(local, "fdocs/changed.txt", new byte[] { 1 });
-        var session = new FTPPollingSession(await SignedIn()) { PollingInterval = 0 };
-        var updates = new List<(List<string> Changes, List<string> Added, List<string> Deleted)>();
-        session.OnFilesUpdated += (changes, locale_changes, deletedFiles) =>
-        {
-            lock (updates) updates.Add((changes, locale_changes, deletedFiles));
-            return true;
-        };
+        var session = new FTPPollingSession(await SignedIn());
         FTPDeltaLinkCache.Clear();
+        var update = await Services.ChangeWhilePolling(session, BasePath("Apps/TestApp/fdocs"), "fdocs");
 
-        await session.Start(local, "fdocs");
-        Services.Write(remote, "added.txt", new byte[] { 3 });
-        Services.Write(remote, "changed.txt", new byte[] { 4, 4 });
-        File.Delete(Path.Combine(remote, "deleted.txt"));
-
-        Assert.True(Services.WaitFor(() => updates.Count > 0));
-        Assert.Equal(new[] { "/Apps/TestApp/fdocs/changed.txt" }, updates[0].Changes);
-        Assert.Equal(new[] { "/Apps/TestApp/fdocs/added.txt" }, updates[0].Added);
-        Assert.Equal(new[] { "/Apps/TestApp/fdocs/deleted.txt" }, updates[0].Deleted);
+        Assert.Equal(new[] { "/Apps/TestApp/fdocs/changed.txt" }, update.Changes);
+        Assert.Equal(new[] { "/Apps/TestApp/fdocs/added.txt" }, update.Added);
+        Assert.Equal(new[] { "/Apps/TestApp/fdocs/deleted.txt" }, update.Deleted);
 
         await session.Stop();
         Assert.Equal(PollingSessionStatus.Stopped, session.Status);

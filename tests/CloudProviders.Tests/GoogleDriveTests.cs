@@ -112,33 +112,19 @@ public class GoogleDriveTests(Services services)
     public async Task PollingReportsAddedChangedAndDeletedFiles()
     {
         string remote = Path.Combine(services.CloudFolder, "Apps", "TestApp", "gdocs");
-        Services.Write(remote, "changed.txt", new byte[] { 1 });
-        Services.Write(remote, "deleted.txt", new byte[] { 2 });
-        string local = Services.NewLocalFolder();
-        Services.Write(local, "gdocs/changed.txt", new byte[] { 1 });
-        var session = new GoogleDrivePollingSession(await SignedIn()) { PollingInterval = 0 };
-        var updates = new List<(List<string> Changes, List<string> Added, List<string> Deleted)>();
-        session.OnFilesUpdated += (changes, locale_changes, deletedFiles) =>
-        {
-            lock (updates) updates.Add((changes, locale_changes, deletedFiles));
-            return true;
-        };
+        var session = new GoogleDrivePollingSession(await SignedIn());
         GoogleDriveDeltaLinkCache.Clear();
+        var update = await Services.ChangeWhilePolling(session, remote, "gdocs");
 
-        await session.Start(local, "gdocs");
-        Services.Write(remote, "added.txt", new byte[] { 3 });
-        Services.Write(remote, "changed.txt", new byte[] { 4, 4 });
-        File.Delete(Path.Combine(remote, "deleted.txt"));
+        Assert.Equal(new[] { "/Apps/TestApp/gdocs/changed.txt" }, update.Changes);
+        Assert.Equal(new[] { "/Apps/TestApp/gdocs/added.txt" }, update.Added);
+        Assert.Equal(new[] { "/Apps/TestApp/gdocs/deleted.txt" }, update.Deleted);
 
-        Assert.True(Services.WaitFor(() => updates.Count > 0));
-        Assert.Equal(new[] { "/Apps/TestApp/gdocs/changed.txt" }, updates[0].Changes);
-        Assert.Equal(new[] { "/Apps/TestApp/gdocs/added.txt" }, updates[0].Added);
-        Assert.Equal(new[] { "/Apps/TestApp/gdocs/deleted.txt" }, updates[0].Deleted);
-
+        int reports = update.All.Count;
         await session.Pause();
         Services.Write(remote, "later.txt", new byte[] { 5 });
         Thread.Sleep(4000);
-        Assert.Single(updates);
+        Assert.Equal(reports, update.All.Count);
 
         await session.Resume();
         await session.Stop();

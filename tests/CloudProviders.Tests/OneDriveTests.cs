@@ -104,39 +104,25 @@ public class OneDriveTests(Services services)
     [Fact]
     public async Task PollingReportsAddedChangedAndDeletedFiles()
     {
-        Services.Write(AppPath("docs"), "changed.txt", new byte[] { 1 });
-        Services.Write(AppPath("docs"), "deleted.txt", new byte[] { 2 });
-        string local = Services.NewLocalFolder();
-        Services.Write(local, "docs/changed.txt", new byte[] { 1 });
-        var session = new OneDrivePollingSession(await SignedIn()) { PollingInterval = 0 };
-        var updates = new List<(List<string> Changes, List<string> Added, List<string> Deleted)>();
-        session.OnFilesUpdated += (changes, locale_changes, deletedFiles) =>
-        {
-            lock (updates) updates.Add((changes, locale_changes, deletedFiles));
-            return true;
-        };
+        var session = new OneDrivePollingSession(await SignedIn());
         OneDriveDeltaLinkCache.Clear();
+        var update = await Services.ChangeWhilePolling(session, AppPath("docs"), "docs");
 
-        await session.Start(local, "docs");
-        Services.Write(AppPath("docs"), "added.txt", new byte[] { 3 });
-        Services.Write(AppPath("docs"), "changed.txt", new byte[] { 4, 4 });
-        File.Delete(AppPath("docs/deleted.txt"));
-
-        Assert.True(Services.WaitFor(() => updates.Count > 0));
-        Assert.Equal(new[] { "/Apps/TestApp/docs/changed.txt" }, updates[0].Changes);
-        Assert.Equal(new[] { "/Apps/TestApp/docs/added.txt" }, updates[0].Added);
-        Assert.Equal(new[] { "/Apps/TestApp/docs/deleted.txt" }, updates[0].Deleted);
+        Assert.Equal(new[] { "/Apps/TestApp/docs/changed.txt" }, update.Changes);
+        Assert.Equal(new[] { "/Apps/TestApp/docs/added.txt" }, update.Added);
+        Assert.Equal(new[] { "/Apps/TestApp/docs/deleted.txt" }, update.Deleted);
         // The handler's true moved the baseline: the next polls bring nothing, and the cached list
         // holds each remote file once.
+        int reports = update.All.Count;
         Thread.Sleep(4000);
-        Assert.Single(updates);
+        Assert.Equal(reports, update.All.Count);
         var cached = OneDriveDeltaLinkCache.Load(session.RemoteDirectory).Item2;
         Assert.Equal(new[] { "/Apps/TestApp/docs/added.txt", "/Apps/TestApp/docs/changed.txt" }, cached.Order());
 
         await session.Pause();
         Services.Write(AppPath("docs"), "later.txt", new byte[] { 5 });
         Thread.Sleep(4000);
-        Assert.Single(updates);
+        Assert.Equal(reports, update.All.Count);
 
         await session.Resume();
         await session.Stop();

@@ -73,6 +73,37 @@ public sealed class Services : IDisposable
         return condition();
     }
 
+    /// <summary>
+    /// Starts the session on a new local folder and remoteName, then adds, changes (it has a local
+    /// copy) and deletes a file in remoteFolder, the served folder behind remoteName. Gives the
+    /// updates so far and the first one that holds all three: the handler says false to one that
+    /// saw only a part, so that the part is reported again with the rest.
+    /// </summary>
+    public static async Task<(List<(List<string> Changes, List<string> Added, List<string> Deleted)> All, List<string> Changes, List<string> Added, List<string> Deleted)>
+        ChangeWhilePolling(IMAMPChangePollingSession session, string remoteFolder, string remoteName)
+    {
+        Write(remoteFolder, "changed.txt", new byte[] { 1 });
+        Write(remoteFolder, "deleted.txt", new byte[] { 2 });
+        string local = NewLocalFolder();
+        Write(local, remoteName + "/changed.txt", new byte[] { 1 });
+        var updates = new List<(List<string> Changes, List<string> Added, List<string> Deleted)>();
+        session.OnFilesUpdated += (changes, locale_changes, deletedFiles) =>
+        {
+            lock (updates) updates.Add((changes, locale_changes, deletedFiles));
+            return deletedFiles.Count > 0;
+        };
+        session.PollingInterval = 0;
+
+        await session.Start(local, remoteName);
+        Write(remoteFolder, "added.txt", new byte[] { 3 });
+        Write(remoteFolder, "changed.txt", new byte[] { 4, 4 });
+        File.Delete(Path.Combine(remoteFolder, "deleted.txt"));
+
+        Assert.True(WaitFor(() => { lock (updates) return updates.Any(u => u.Deleted.Count > 0); }));
+        var update = updates.First(u => u.Deleted.Count > 0);
+        return (updates, update.Changes, update.Added, update.Deleted);
+    }
+
     public void Dispose()
     {
         server.StopAsync().Wait();

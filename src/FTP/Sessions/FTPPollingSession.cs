@@ -130,10 +130,7 @@ namespace CloudProviders.FTP.Sessions
                         System.Diagnostics.Debug.WriteLine(e);
                         Thread.Sleep(1000);
                     }
-                    if (!isChecking) break;
-                    Status = PollingSessionStatus.Running;
                 }
-                isChecking = false;
                 if (Status == PollingSessionStatus.Stopping)
                     Status = PollingSessionStatus.Stopped;
             });

@@ -136,10 +136,7 @@ public class GoogleDrivePollingSession
                     System.Diagnostics.Debug.WriteLine(e);
                     Thread.Sleep(1000);
                 }
-                if (!isChecking) break;
-                Status = PollingSessionStatus.Running;
             }
-            isChecking = false;
             if (Status == PollingSessionStatus.Stopping)
                 Status = PollingSessionStatus.Stopped;
         });
