@@ -19,15 +19,16 @@ public static class CloudServer
 
     public static void Main(string[] args)
     {
+        // FOLDER and TOKEN come before the host's own options, such as --urls.
         var positional = args.TakeWhile(a => !a.StartsWith("--")).ToArray();
-        Create(positional[0], positional.ElementAtOrDefault(1), args).Run();
+        Create(positional[0], positional.ElementAtOrDefault(1), args[positional.Length..]).Run();
     }
 
     public static WebApplication Create(string folder, string accessToken, string[] args)
     {
         string root = Path.GetFullPath(folder);
         var builder = WebApplication.CreateBuilder(args);
-        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         // The Google client gzips the JSON it sends.
         builder.Services.AddRequestDecompression();
         var app = builder.Build();

@@ -12,16 +12,8 @@ namespace Microsoft.Graph
         public Folder Folder { get; set; }
         public Deleted Deleted { get; set; }
         public ItemReference ParentReference { get; set; }
-        public RemoteItem RemoteItem { get; set; }
         [JsonExtensionData]
         public IDictionary<string, object> AdditionalData { get; set; } = new Dictionary<string, object>();
-    }
-
-    public class RemoteItem
-    {
-        public string Id { get; set; }
-        public long? Size { get; set; }
-        public File File { get; set; }
     }
 
     public class File

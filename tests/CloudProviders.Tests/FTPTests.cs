@@ -75,6 +75,7 @@ public class FTPTests(Services services)
         Assert.Equal(new byte[] { 2, 2 }, File.ReadAllBytes(BasePath("ftree/sub/b.txt")));
         Assert.True(await session.Upload(local, "/ftree"));
         Assert.Equal(new[] { 1, 2, 0 }, uploaded.Select(m => m.Count));
+        Assert.Equal(new[] { "/ftree", "/ftree/sub" }, uploaded[1].Select(m => m.Path).Order());
     }
 
     [Fact]

@@ -74,7 +74,7 @@ public class GoogleDriveTests(Services services)
         Assert.True(await session.Upload(file, "/backup"));
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(services.CloudFolder, "backup", "report.bin")));
         Assert.True(await session.Upload(file, "/backup"));
-        Assert.Single(uploaded[0]);
+        Assert.Equal("/backup", Assert.Single(uploaded[0]).Path);
         Assert.Empty(uploaded[1]);
     }
 

@@ -59,14 +59,14 @@ public class OneDriveTests(Services services)
         var session = (await SignedIn()).CreateDownloadSession();
         GlobalCloudConfig.DownloadChunkSize = 1024 * 1024;
         var progress = new List<decimal>();
-        bool completed = false;
+        List<CloudMeta> completed = null;
         session.OnDownloadProgressed += (_, p) => progress.Add(p);
-        session.OnDownloadCompleted += (_, _) => completed = true;
+        session.OnDownloadCompleted += (_, meta) => completed = meta;
         string local = Services.NewLocalFolder();
 
         Assert.True(await session.Download("single/big.bin", local));
         Assert.Equal(data, File.ReadAllBytes(local + "big.bin"));
-        Assert.True(completed);
+        Assert.Equal(("/Apps/TestApp/single", "big.bin", 300_000ul), (completed[0].Path, completed[0].FileName, completed[0].Size));
         Assert.True(progress.Count > 2, "the chunked path reports progress per chunk");
         Assert.Equal(100, progress.Last());
 

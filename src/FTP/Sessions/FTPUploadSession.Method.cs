@@ -87,7 +87,7 @@ namespace CloudProviders.FTP.Sessions
                 CloudMeta meta = new CloudMeta();
                 meta.ID = res.FullName;
                 meta.FileName = res.Name;
-                meta.Path = remoteDestination.GetDirectoryFromRemoteFilepath();
+                meta.Path = remoteDestination.FormatRemotePath();
                 meta.Hash = res.GetHashCode().ToString();
                 meta.Size = (ulong?)res.Size;
 

@@ -120,7 +120,7 @@ namespace CloudProviders.GoogleDrive.Sessions
                 {
                     ID = res.Id,
                     FileName = res.Name,
-                    Path = remoteDestination.GetDirectoryFromRemoteFilepath(),
+                    Path = remoteDestination.FormatRemotePath(),
                     Hash = res.GetHashCode().ToString(),
                     Size = (ulong?)res.Size
                 };

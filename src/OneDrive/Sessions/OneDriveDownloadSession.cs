@@ -108,11 +108,11 @@ namespace CloudProviders.OneDrive.Sessions
             try
             {
                 CloudMeta info = new();
-                info.ID = item.RemoteItem.Id;
-                info.Hash = item.RemoteItem.File.Hashes.GetFirstValidHash();
+                info.ID = item.Id;
+                info.Hash = item.File.Hashes.GetFirstValidHash();
                 info.Path = origin.GetDirectoryFromRemoteFilepath();
                 info.FileName = origin.GetRemoteFilename();
-                info.Size = (ulong?)item.RemoteItem.Size;
+                info.Size = (ulong?)item.Size;
                 result = info;
             }
             catch
