@@ -55,6 +55,64 @@ namespace CloudProviders.CloudHelpers
             }
         }
 
+        /// <summary>Gives the flag's value and clears it.</summary>
+        public static bool Take(ref bool flag)
+        {
+            bool value = flag;
+            flag = false;
+            return value;
+        }
+
+        /// <summary>
+        /// Starts a polling session's background checker, which runs as OneDrivePollingSession's
+        /// does: every max(PollingInterval, 3000) ms, unless paused, a new listing is compared with
+        /// the baseline. The session hands in its own state: whether to go on checking, its status,
+        /// its reset and ignore requests (each taken once) and its OnFilesUpdated handler.
+        /// </summary>
+        public static Thread StartChecker<TCache>(IMAMPChangePollingSession session, Func<bool> isChecking, Action<PollingSessionStatus> setStatus,
+            Func<bool> takeResetRequest, Func<bool> takeIgnoreRequest, Func<CloudProviderFilesUpdateHandler> filesUpdated) where TCache : ListingCache<TCache>
+        {
+            // A baseline already kept for this folder is reused.
+            if (ListingCache<TCache>.Load(session.RemoteDirectory) == null)
+                Rebuild<TCache>(session.Provider, session.RemoteDirectory);
+            DateTime timeout = DateTime.MinValue;
+
+            var checker = new Thread(() =>
+            {
+                setStatus(PollingSessionStatus.Running);
+                while (isChecking())
+                {
+                    try
+                    {
+                        if (takeResetRequest())
+                            Rebuild<TCache>(session.Provider, session.RemoteDirectory);
+                        if (DateTime.Now < timeout)
+                        {
+                            Thread.Sleep(200);
+                            continue;
+                        }
+                        timeout = DateTime.Now + TimeSpan.FromMilliseconds(Math.Max(session.PollingInterval, 3000));
+                        if (session.Status == PollingSessionStatus.Paused)
+                            continue;
+
+                        // An ignored update moves the baseline on unreported; with no handler it moves on too.
+                        Poll<TCache>(session.Provider, session.RemoteDirectory, session.LocalDirectory, (changes, locale_changes, deletedFiles) =>
+                            takeIgnoreRequest() || (filesUpdated()?.Invoke(changes, locale_changes, deletedFiles) ?? true));
+                    }
+                    catch (Exception e)
+                    {
+                        System.Diagnostics.Debug.WriteLine(e);
+                        Thread.Sleep(1000);
+                    }
+                }
+                if (session.Status == PollingSessionStatus.Stopping)
+                    setStatus(PollingSessionStatus.Stopped);
+            });
+            checker.IsBackground = true;
+            checker.Start();
+            return checker;
+        }
+
         /// <summary>
         /// Files added or changed since the baseline go to changes when they have a local copy
         /// below localDirectory, else to locale_changes; files gone go to deletedFiles. When any

@@ -83,59 +83,11 @@ namespace CloudProviders.FTP.Sessions
             RemoteDirectory = RemoteDirectory.FormatRemotePath();
             RemoteDirectory = RemoteDirectory.ToBRIDATIAFolder();
 
-            // A baseline already kept for this folder is reused.
-            if (FTPDeltaLinkCache.Load(RemoteDirectory) == null)
-                ListingPoller.Rebuild<FTPDeltaLinkCache>(Provider, RemoteDirectory);
-
             isChecking = true;
             isResetRequested = false;
             ignoreNextUpdate = false;
-            DateTime timeout = DateTime.MinValue;
-
-            // Runs as OneDrivePollingSession's checker does, comparing listings in place of a delta link.
-            updateChecker = new Thread(() =>
-            {
-                Status = PollingSessionStatus.Running;
-                while (isChecking)
-                {
-                    try
-                    {
-                        if (isResetRequested)
-                        {
-                            ListingPoller.Rebuild<FTPDeltaLinkCache>(Provider, RemoteDirectory);
-                            isResetRequested = false;
-                        }
-                        if (DateTime.Now < timeout)
-                        {
-                            Thread.Sleep(200);
-                            continue;
-                        }
-                        timeout = DateTime.Now + TimeSpan.FromMilliseconds(Math.Max(PollingInterval, 3000));
-                        if (Status == PollingSessionStatus.Paused)
-                            continue;
-
-                        ListingPoller.Poll<FTPDeltaLinkCache>(Provider, RemoteDirectory, LocalDirectory, (changes, locale_changes, deletedFiles) =>
-                        {
-                            // An ignored update moves the baseline on unreported; with no handler it moves on too.
-                            if (ignoreNextUpdate)
-                            {
-                                ignoreNextUpdate = false;
-                                return true;
-                            }
-                            return OnFilesUpdated?.Invoke(changes, locale_changes, deletedFiles) ?? true;
-                        });
-                    }
-                    catch (Exception e)
-                    {
-                        System.Diagnostics.Debug.WriteLine(e);
-                        Thread.Sleep(1000);
-                    }
-                }
-                if (Status == PollingSessionStatus.Stopping)
-                    Status = PollingSessionStatus.Stopped;
-            });
-            updateChecker.IsBackground = true;
-            updateChecker.Start();
+            updateChecker = ListingPoller.StartChecker<FTPDeltaLinkCache>(this, () => isChecking, status => Status = status,
+                () => ListingPoller.Take(ref isResetRequested), () => ListingPoller.Take(ref ignoreNextUpdate), () => OnFilesUpdated);
         }
     }
 }
