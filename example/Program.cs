@@ -43,10 +43,13 @@ await ftp.Auth();
 await ftpForPolling.Auth();
 
 // Google Drive's /Apps/Example/docs is OneDrive's app folder "docs" too: both stand-ins serve one folder.
+Console.WriteLine($"== Google Drive: {uploadFolder} up to /Apps/Example/docs, then back down into {downloadFolder}/googledrive");
 await WatchUpload(googleDrive.CreateUploadSession(), "Google Drive upload").Upload(uploadFolder, "/Apps/Example/docs");
 await DownloadEach(WatchDownload(googleDrive.CreateDownloadSession(), "Google Drive download"), "/Apps/Example/docs", Path.Combine(downloadFolder, "googledrive"));
+Console.WriteLine($"== FTP: {uploadFolder} up to /Apps/Example/docs, then back down into {downloadFolder}/ftp");
 await WatchUpload(ftp.CreateUploadSession(), "FTP upload").Upload(uploadFolder, "/Apps/Example/docs");
 await DownloadEach(WatchDownload(ftp.CreateDownloadSession(), "FTP download"), "/Apps/Example/docs", Path.Combine(downloadFolder, "ftp"));
+Console.WriteLine($"== OneDrive: the app folder's docs down into {downloadFolder}/onedrive");
 await WatchDownload(oneDrive.CreateDownloadSession(), "OneDrive folder download").Download("docs", Path.Combine(downloadFolder, "onedrive") + Path.DirectorySeparatorChar);
 
 // Polls the FTP app folder "docs", and adds a file there for it to report.
@@ -58,6 +61,7 @@ polling.OnFilesUpdated += (changes, locale_changes, deletedFiles) =>
     reported.TrySetResult();
     return true;
 };
+Console.WriteLine("== FTP polling: /Apps/Example/docs, while the example adds note.txt there");
 await polling.Start(Path.Combine(downloadFolder, "ftp"), "docs");
 string note = Path.Combine(downloadFolder, "note.txt");
 File.WriteAllText(note, $"Written by the example at {DateTime.Now}.");

@@ -109,4 +109,28 @@ public class FTPTests(Services services)
         await session.Stop();
         Assert.Equal(PollingSessionStatus.Stopped, session.Status);
     }
+
+    [Fact]
+    public async Task AnIgnoredUpdateMovesTheBaselineUnreported()
+    {
+        string remote = BasePath("Apps/TestApp/fignored");
+        Services.Write(remote, "a.txt", new byte[] { 1 });
+        var session = new FTPPollingSession(await SignedIn()) { PollingInterval = 0 };
+        var reported = new List<string>();
+        session.OnFilesUpdated += (changes, locale_changes, deletedFiles) =>
+        {
+            lock (reported) reported.AddRange(locale_changes);
+            return true;
+        };
+
+        await session.Start(Services.NewLocalFolder(), "fignored");
+        session.IgnoreNextUpdate();
+        Services.Write(remote, "ignored.txt", new byte[] { 2 });
+        Thread.Sleep(4000);
+        Services.Write(remote, "reported.txt", new byte[] { 3 });
+
+        Assert.True(Services.WaitFor(() => { lock (reported) return reported.Count > 0; }));
+        Assert.Equal(new[] { "/Apps/TestApp/fignored/reported.txt" }, reported);
+        await session.Stop();
+    }
 }
