@@ -48,7 +48,12 @@ public static class CloudServer
         string RelOfId(string id) => id == "root" ? "" : Encoding.UTF8.GetString(Base64Url.DecodeFromChars(id));
         string Parent(string rel) => rel[..Math.Max(rel.LastIndexOf('/'), 0)];
         string Host(HttpContext ctx) => $"{ctx.Request.Scheme}://{ctx.Request.Host}";
-        string Hex(HashAlgorithmName name, string full) => Convert.ToHexStringLower(name == HashAlgorithmName.SHA1 ? SHA1.HashData(File.ReadAllBytes(full)) : SHA256.HashData(File.ReadAllBytes(full)));
+        // The file is read once for both digests.
+        (string Sha1, string Sha256) Hashes(string full)
+        {
+            byte[] data = File.ReadAllBytes(full);
+            return (Convert.ToHexStringLower(SHA1.HashData(data)), Convert.ToHexStringLower(SHA256.HashData(data)));
+        }
         // Every file below a folder with its size and time, the state a delta link stands for.
         Dictionary<string, (long, DateTime)> Snapshot(string full) => Directory.EnumerateFiles(full, "*", SearchOption.AllDirectories)
             .ToDictionary(Rel, f => (new FileInfo(f).Length, File.GetLastWriteTimeUtc(f)));
@@ -63,7 +68,8 @@ public static class CloudServer
             else
             {
                 item["size"] = new FileInfo(full).Length;
-                item["file"] = new { hashes = new { sha1Hash = Hex(HashAlgorithmName.SHA1, full), sha256Hash = Hex(HashAlgorithmName.SHA256, full) } };
+                var (sha1, sha256) = Hashes(full);
+                item["file"] = new { hashes = new { sha1Hash = sha1, sha256Hash = sha256 } };
                 item["@microsoft.graph.downloadUrl"] = $"{Host(ctx)}/content?path={Uri.EscapeDataString(rel)}";
             }
             return item;
@@ -89,8 +95,7 @@ public static class CloudServer
             if (File.Exists(full))
             {
                 file["size"] = new FileInfo(full).Length;
-                file["sha1Checksum"] = Hex(HashAlgorithmName.SHA1, full);
-                file["sha256Checksum"] = Hex(HashAlgorithmName.SHA256, full);
+                (file["sha1Checksum"], file["sha256Checksum"]) = Hashes(full);
             }
             return file;
         }
