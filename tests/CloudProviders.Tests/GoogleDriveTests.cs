@@ -84,11 +84,56 @@ public class GoogleDriveTests(Services services)
         string local = Services.NewLocalFolder();
         Services.Write(local, "a.txt", new byte[] { 1 });
         Services.Write(local, "sub/b.txt", new byte[] { 2 });
+        Services.Write(local, "empty.txt", new byte[0]);
         var session = (await SignedIn()).CreateUploadSession();
 
         Assert.True(await session.Upload(local, "/gtree"));
         Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(Path.Combine(services.CloudFolder, "gtree", "a.txt")));
         Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(Path.Combine(services.CloudFolder, "gtree", "sub", "b.txt")));
+        Assert.Empty(File.ReadAllBytes(Path.Combine(services.CloudFolder, "gtree", "empty.txt")));
+    }
+
+    [Fact]
+    public async Task ATransferCancelledOrFailingMidwayIsReportedSo()
+    {
+        var provider = await SignedIn();
+        string path = Services.Write(services.CloudFolder, "gstop/big.bin", Services.RandomBytes(600_000));
+        var download = provider.CreateDownloadSession();
+        var events = new List<string>();
+        download.OnDownloadCancelled += _ => events.Add("cancelled");
+        download.OnDownloadCompleted += (_, _) => events.Add("completed");
+        download.OnDownloadFailed += (_, e) => events.Add("failed: " + e.Message);
+        Task cancel = null;
+        download.OnDownloadProgressed += (_, _) => cancel ??= download.CancelDownload();
+        Assert.True(await download.Download("/gstop/big.bin", Services.NewLocalFolder()));
+        await cancel;
+        Assert.Equal(new[] { "cancelled", "completed" }, events);
+
+        // The remote file goes away after the first chunk.
+        var failing = provider.CreateDownloadSession();
+        failing.OnDownloadProgressed += (_, _) => File.Delete(path);
+        Assert.False(await failing.Download("/gstop/big.bin", Services.NewLocalFolder()));
+
+        // A folder upload cancelled after its first file sends no more.
+        string local = Services.NewLocalFolder();
+        foreach (string name in new[] { "a.txt", "b.txt", "c.txt" })
+            Services.Write(local, name, new byte[] { 1 });
+        var upload = provider.CreateUploadSession();
+        Task cancelUpload = null;
+        upload.OnUploadProgressed += (_, _) => cancelUpload ??= upload.CancelUpload();
+        Assert.True(await upload.Upload(local, "/gcancelled"));
+        await cancelUpload;
+        Assert.Single(Directory.GetFiles(Path.Combine(services.CloudFolder, "gcancelled")));
+
+        // The destination folder goes away while the file is sent.
+        string file = Services.Write(Services.NewLocalFolder(), "big.bin", Services.RandomBytes(600_000));
+        var failingUpload = provider.CreateUploadSession();
+        string gone = Path.Combine(services.CloudFolder, "ggone");
+        failingUpload.OnUploadProgressed += (_, _) => { if (Directory.Exists(gone)) Directory.Delete(gone, true); };
+        string error = null;
+        failingUpload.OnUploadFailed += (_, e) => error = e.Message;
+        Assert.False(await failingUpload.Upload(file, "/ggone"));
+        Assert.NotNull(error);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using CloudProviders.Interfaces;
 using CloudProviders.GoogleDrive.Misc;
+using Google.Apis.Download;
 using Google.Apis.Drive.v3;
 using System.Diagnostics;
 using System.Net.Http.Headers;
@@ -125,7 +126,11 @@ namespace CloudProviders.GoogleDrive.Sessions
                     long to = from + chunkSize - 1;
 
                     file.Seek(from, System.IO.SeekOrigin.Begin);
-                    rangeRequest.DownloadRange(file, new RangeHeaderValue(from, to));
+                    // A chunk that fails ends the download with its error, so no zeroed range is
+                    // left in the file. A chunk that starts at the end has nothing to fetch.
+                    var chunk = rangeRequest.DownloadRange(file, new RangeHeaderValue(from, to));
+                    if (chunk.Status == DownloadStatus.Failed && from < size)
+                        throw chunk.Exception;
 
                     // Reports the share before the current chunk, e.g. 0, 33.3 and 66.7 for 3
                     // chunks. Download reports the final 100.
@@ -228,7 +233,9 @@ namespace CloudProviders.GoogleDrive.Sessions
                         if (!Provider.IsSameFile(localDestination + remoteOrigin.GetRemoteFilename(), remoteOrigin).Result)
                         {
 
-                            var metax = DownloadFile(remoteOrigin, localDestination, true).Result;
+                            // GetResult, unlike Result, gives a cancel as the
+                            // OperationCanceledException itself, not wrapped in an AggregateException.
+                            var metax = DownloadFile(remoteOrigin, localDestination, true).GetAwaiter().GetResult();
                             if (metax != null) meta.Add((CloudMeta)metax);
 
                             Debug.WriteLine("File Downloaded. (" + remoteOrigin + ")");
@@ -256,7 +263,15 @@ namespace CloudProviders.GoogleDrive.Sessions
             }, downloadStopper.Token);
             
             downloader.Start();
-            await downloader;
+            try
+            {
+                await downloader;
+            }
+            catch (OperationCanceledException ex)
+            {
+                // A cancel that comes before the task runs cancels the task itself.
+                lastError = ex;
+            }
 
             // Clearing both ends CancelDownload's wait and allows a new download to start.
             downloader = null;

@@ -5,8 +5,8 @@ using CloudProviders.Interfaces;
 
 namespace CloudProviders.GoogleDrive.Sessions;
 /// <summary>
-/// Pause, Resume and Stop each act only from one state: Running to Paused, Paused to Running, and
-/// Running to Stopping. From any other state they do nothing.
+/// Pause, Resume and Stop each act only from their own states: Running to Paused, Paused to
+/// Running, and Running or Paused to Stopping. From any other state they do nothing.
 /// </summary>
 public class GoogleDrivePollingSession
     : IMAMPChangePollingSession
@@ -54,7 +54,7 @@ public class GoogleDrivePollingSession
     /// </summary>
     public async Task Stop()
     {
-        if (Status != PollingSessionStatus.Running)
+        if (Status != PollingSessionStatus.Running && Status != PollingSessionStatus.Paused)
             return;
 
         isChecking = false;

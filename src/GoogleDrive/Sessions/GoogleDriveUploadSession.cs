@@ -98,7 +98,7 @@ namespace CloudProviders.GoogleDrive.Sessions
             };
 
             // Next we establish the media stream
-            using var stream = new System.IO.FileStream(localOrigin, System.IO.FileMode.Open);
+            using var stream = new System.IO.FileStream(localOrigin, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             // Last we create the Files command with its parameters and upload the file
             var request = ((DriveService)Provider.GetCloudService()).Files.Create(fileMetadata, stream, "application/x-zip-compressed");
 
@@ -109,6 +109,9 @@ namespace CloudProviders.GoogleDrive.Sessions
             request.ProgressChanged += (IUploadProgress) => Request_ProgressChanged1(IUploadProgress, sizefile, progressCallback);
 
             var asd = await Task.Run(() => request.UploadAsync());
+            // A failed upload ends with its error, so Upload reports it.
+            if (asd.Status == UploadStatus.Failed)
+                throw asd.Exception;
 
             // If the upload produced no response body, the initializer below throws and the method
             // returns null.
@@ -121,7 +124,7 @@ namespace CloudProviders.GoogleDrive.Sessions
                     ID = res.Id,
                     FileName = res.Name,
                     Path = remoteDestination.FormatRemotePath(),
-                    Hash = res.GetHashCode().ToString(),
+                    Hash = res.Sha256Checksum,
                     Size = (ulong?)res.Size
                 };
             }
@@ -132,12 +135,12 @@ namespace CloudProviders.GoogleDrive.Sessions
         }
 
         /// <summary>
-        /// Example: 131072 bytes sent of 524288 gives 0.25, reported as 25. With a zero-byte file
-        /// the decimal division throws.
+        /// Example: 131072 bytes sent of 524288 gives 0.25, reported as 25. A zero-byte file counts
+        /// as wholly sent.
         /// </summary>
         private void Request_ProgressChanged1(Google.Apis.Upload.IUploadProgress obj, long sizefile, Action<decimal> progressCallback = null)
         {
-            decimal percentage = (decimal)obj.BytesSent / (decimal)sizefile;
+            decimal percentage = sizefile == 0 ? 1 : (decimal)obj.BytesSent / (decimal)sizefile;
 
             decimal esaspercentage = percentage * 100;
 
@@ -220,6 +223,8 @@ namespace CloudProviders.GoogleDrive.Sessions
                         {
                             Debug.WriteLine("Uploading '" + localOrigin + "'...");
 
+                            // GetResult, unlike Result, gives a cancel as the
+                            // OperationCanceledException itself, not wrapped in an AggregateException.
                             var metax = UploadFile(localOrigin, remoteDestination, (prog) =>
                             {
                                 //Cancel the upload operation when needed.
@@ -228,7 +233,7 @@ namespace CloudProviders.GoogleDrive.Sessions
                                 // Rounded to 2 decimals before the event is raised.
                                 UploadProgress = (double)Decimal.Round(prog, 2);
                                 OnUploadProgressed?.Invoke(this, (decimal)UploadProgress);
-                            }).Result;
+                            }).GetAwaiter().GetResult();
 
                             Debug.WriteLine("Uploaded '" + localOrigin + "'.");
 
@@ -250,6 +255,9 @@ namespace CloudProviders.GoogleDrive.Sessions
                         int done = 0;
                         foreach (var file in files)
                         {
+                            // A cancel takes effect between files.
+                            uploadStopper.Token.ThrowIfCancellationRequested();
+
                             if (!file.Exists)
                             {
                                 continue;
@@ -298,7 +306,15 @@ namespace CloudProviders.GoogleDrive.Sessions
             }, uploadStopper.Token);
             
             uploader.Start();
-            await uploader;
+            try
+            {
+                await uploader;
+            }
+            catch (OperationCanceledException ex)
+            {
+                // A cancel that comes before the task runs cancels the task itself.
+                lastError = ex;
+            }
 
             // Clearing both ends CancelUpload's wait and allows a new upload to start.
             uploader = null;
