@@ -37,6 +37,11 @@ public class OneDriveTests(Services services)
         Assert.True(await provider.FileExistRemote("/Apps/TestApp/signin/a.txt"));
 
         await provider.Authentication.LogOutUser();
+        Assert.False(await provider.IsLoggedIn());
+        // The next request signs in anew and, with no account to take, fails with the sign-in's own error.
+        var signInError = await Assert.ThrowsAnyAsync<Exception>(() => provider.Authentication.Authorize());
+        var requestError = await Assert.ThrowsAnyAsync<Exception>(provider.Client.Me.Drive.Root.Request().GetAsync);
+        Assert.Equal(signInError.GetType(), requestError.GetType());
         new OneDriveAuth(Config());
         Assert.Empty(await ODTokenCache.ClientApp.GetAccountsAsync());
     }
@@ -99,6 +104,12 @@ public class OneDriveTests(Services services)
         Assert.False(await session.Download("single", ""));
         Assert.Equal(2, errors.Count);
         Assert.Equal("The Local Destination cannot be null or Empty.", errors[1]);
+
+        // A destination below a file cannot be written.
+        Services.Write(AppPath("unwritable"), "a.txt", new byte[] { 1 });
+        string file = Services.Write(Services.NewLocalFolder(), "file.txt", new byte[] { 2 });
+        Assert.False(await session.Download("unwritable/a.txt", file + "/"));
+        Assert.Equal(3, errors.Count);
     }
 
     [Fact]
@@ -130,6 +141,35 @@ public class OneDriveTests(Services services)
     }
 
     [Fact]
+    public async Task APauseDuringAPollHolds()
+    {
+        var session = new OneDrivePollingSession(await SignedIn()) { PollingInterval = 0 };
+        Services.Write(AppPath("paused"), "a.txt", new byte[] { 1 });
+        int updates = 0;
+        session.OnFilesUpdated += (changes, locale_changes, deletedFiles) =>
+        {
+            updates++;
+            session.Pause().Wait();
+            return true;
+        };
+
+        await session.Start(Services.NewLocalFolder(), "paused");
+        // Written until a poll reports it: a poll that finds nothing takes a new baseline.
+        byte written = 0;
+        Assert.True(Services.WaitFor(() =>
+        {
+            if (updates == 0) Services.Write(AppPath("paused"), "b.txt", new[] { ++written });
+            return updates == 1;
+        }));
+        Services.Write(AppPath("paused"), "c.txt", new byte[] { 3 });
+        Thread.Sleep(4000);
+        Assert.Equal(1, updates);
+        Assert.Equal(PollingSessionStatus.Paused, session.Status);
+        await session.Resume();
+        await session.Stop();
+    }
+
+    [Fact]
     public void TheDeltaLinkCacheKeepsTheLinkEncrypted()
     {
         const string link = "http://127.0.0.1/delta?token=secret-link";
@@ -144,8 +184,13 @@ public class OneDriveTests(Services services)
         foreach (string file in Directory.GetFiles(OneDriveDeltaLinkCache.CacheFilePath, ".oddl.*"))
             Assert.DoesNotContain("secret-link", File.ReadAllText(file));
 
-        OneDriveDeltaLinkCache.Clear("/cached");
+        // Clear names the file as Save does: the formatted path, the placeholder for the root.
+        OneDriveDeltaLinkCache.Save("/", link, new List<string>());
+        OneDriveDeltaLinkCache.Clear("cached/");
         Assert.False(OneDriveDeltaLinkCache.Exist("/cached"));
         Assert.Null(OneDriveDeltaLinkCache.Load("/cached"));
+        Assert.True(OneDriveDeltaLinkCache.Exist("/"));
+        OneDriveDeltaLinkCache.Clear("/");
+        Assert.False(OneDriveDeltaLinkCache.Exist("/"));
     }
 }

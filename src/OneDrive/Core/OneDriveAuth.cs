@@ -283,12 +283,15 @@ namespace CloudProviders.OneDrive.Core
                     System.Diagnostics.Debug.WriteLine(e);
                 }
             }
+            // The token held for requests goes too, so IsValidToken is false until the next sign-in.
+            this.TokenType = null;
+            this.AccessToken = null;
+            this.Expiration_Time = null;
         }
 
         /// <summary>
         /// Called by GraphServiceClient before each request. If authorization fails the request is
-        /// disposed and sent on without a header, so the failure shows up at send time rather than
-        /// here.
+        /// disposed and the failure is thrown to the caller of the request.
         /// </summary>
         public async Task AuthenticateRequestAsync(HttpRequestMessage request)
         {
@@ -301,7 +304,7 @@ namespace CloudProviders.OneDrive.Core
                 catch
                 {
                     request.Dispose();
-                    return;
+                    throw;
                 }
             }
 

@@ -191,6 +191,10 @@ namespace CloudProviders.OneDrive.Core
                     }
                     else
                     {
+                        // Named as Save names it: the formatted path, or the placeholder for the root.
+                        remoteDirectory = CloudProviderExtensions.FormatRemotePath(remoteDirectory);
+                        if (string.IsNullOrEmpty(remoteDirectory))
+                            remoteDirectory = directoryPlaceholder;
                         foreach (FileInfo f in dir.GetFiles())
                         {
                             if (!f.Name.StartsWith(prefix) || !f.Name.EndsWith(suffix))

@@ -76,7 +76,7 @@ namespace CloudProviders.OneDrive.Sessions
         /// </summary>
         /// <param name="origin">The Remote file to Download.</param>
         /// <param name="destination">The Local path to Download it to.</param>
-        /// <returns>The metadata of the downloaded file, or null if the operation failed.</returns>
+        /// <returns>The metadata of the downloaded file, or null if the item is no file with a size and a download URL. A transfer that fails throws.</returns>
         public async Task<CloudMeta?> DownloadFile(string origin, string destination, bool singularDownload)
         {
             // Empty origin or destination returns null before any remote call.
@@ -141,7 +141,7 @@ namespace CloudProviders.OneDrive.Sessions
                 // chunk by chunk so progress can be reported.
                 if (item.Size <= DefaultChunkSize)
                 {
-                    var client = new HttpClient();
+                    using var client = new HttpClient();
                     // FileMode.CreateNew throws if the file exists, so it is removed first.
                     if (File.Exists(destination)) File.Delete(destination);
                     using Stream s = await client.GetStreamAsync(downloadUrl);
@@ -185,7 +185,7 @@ namespace CloudProviders.OneDrive.Sessions
             catch (Exception e)
             {
                 Debug.WriteLine(e);
-                return null;
+                throw;
             }
         }
 
@@ -254,9 +254,9 @@ namespace CloudProviders.OneDrive.Sessions
                     downloadStopper.Token.ThrowIfCancellationRequested();
                     if (singleFile)
                     {
-                        // No separator is inserted, so localDestination is expected to end with
-                        // one.
-                        if (!Provider.IsSameFile(localDestination + remoteOrigin.GetRemoteFilename(), remoteOrigin).Result)
+                        // The same local path that DownloadFile writes, with or without a separator
+                        // at the end of localDestination.
+                        if (!Provider.IsSameFile(Path.Combine(localDestination, remoteOrigin.GetRemoteFilename()), remoteOrigin).Result)
                         {
                             var r = DownloadFile(remoteOrigin, localDestination, true).Result;
                             if (r.HasValue) meta.Add(r.Value);
@@ -305,15 +305,22 @@ namespace CloudProviders.OneDrive.Sessions
                 }
                 catch (Exception e)
                 {
-                    // Exceptions, cancellation included, end the task here, so awaiting it does
-                    // not throw for them.
+                    // Exceptions, cancellation included, end the task here; only a cancel that
+                    // comes before the task runs is thrown by awaiting it.
                     lastError = e;
                     Debug.WriteLine(e);
                 }
 
             }, downloadStopper.Token);
             downloader.Start();
-            await downloader;
+            try
+            {
+                await downloader;
+            }
+            catch (OperationCanceledException e)
+            {
+                lastError = e;
+            }
             // Clearing both fields releases CancelDownload's wait loop and lets a new Download
             // start.
             downloader = null;

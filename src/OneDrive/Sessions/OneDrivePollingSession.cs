@@ -85,8 +85,8 @@ namespace CloudProviders.OneDrive.Sessions
         /// </summary>
         public async Task Stop()
         {
-            // Stop acts only on a Running session; the thread sets Stopped once its loop ends.
-            if (Status != PollingSessionStatus.Running) return;
+            // Stop acts on a Running or Paused session; the thread sets Stopped once its loop ends.
+            if (Status != PollingSessionStatus.Running && Status != PollingSessionStatus.Paused) return;
             isChecking = false;
             Status = PollingSessionStatus.Stopping;
             await Task.Run(() =>
@@ -388,7 +388,8 @@ namespace CloudProviders.OneDrive.Sessions
                         Thread.Sleep(1000);
                     }
                     if (!isChecking) { break; }
-                    Status = PollingSessionStatus.Running;
+                    // A Pause or Stop that came during this iteration keeps its status.
+                    if (Status != PollingSessionStatus.Paused && Status != PollingSessionStatus.Stopping) Status = PollingSessionStatus.Running;
                 }
                 isChecking = false;
                 if (Status == PollingSessionStatus.Stopping)
