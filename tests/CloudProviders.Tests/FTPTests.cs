@@ -2,6 +2,7 @@ using CloudProviders.FTP;
 using CloudProviders.FTP.Core;
 using CloudProviders.FTP.Model;
 using CloudProviders.FTP.Sessions;
+using System.Security.Cryptography;
 
 namespace CloudProviders.Tests;
 
@@ -64,18 +65,49 @@ public class FTPTests(Services services)
         string local = Services.NewLocalFolder();
         string file = Services.Write(local, "a.txt", new byte[] { 1 });
         Services.Write(local, "sub/b.txt", new byte[] { 2, 2 });
+        Services.Write(local, "sub/empty.txt", new byte[0]);
         var session = (await SignedIn()).CreateUploadSession();
         var uploaded = new List<List<CloudMeta>>();
         session.OnUploadCompleted += (_, meta) => uploaded.Add(meta);
 
         Assert.True(await session.Upload(file, "/single"));
         Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(BasePath("single/a.txt")));
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(new byte[] { 1 })), uploaded[0][0].Hash);
         Assert.True(await session.Upload(local, "/ftree"));
         Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(BasePath("ftree/a.txt")));
         Assert.Equal(new byte[] { 2, 2 }, File.ReadAllBytes(BasePath("ftree/sub/b.txt")));
+        Assert.Empty(File.ReadAllBytes(BasePath("ftree/sub/empty.txt")));
         Assert.True(await session.Upload(local, "/ftree"));
-        Assert.Equal(new[] { 1, 2, 0 }, uploaded.Select(m => m.Count));
-        Assert.Equal(new[] { "/ftree", "/ftree/sub" }, uploaded[1].Select(m => m.Path).Order());
+        Assert.Equal(new[] { 1, 3, 0 }, uploaded.Select(m => m.Count));
+        Assert.Equal(new[] { "/ftree", "/ftree/sub", "/ftree/sub" }, uploaded[1].Select(m => m.Path).Order());
+    }
+
+    [Fact]
+    public async Task AnUploadCancelledOrFailingMidwayIsReportedSo()
+    {
+        var provider = await SignedIn();
+        string local = Services.NewLocalFolder();
+        foreach (string name in new[] { "a.txt", "b.txt", "c.txt" })
+            Services.Write(local, name, new byte[] { 1 });
+        var upload = provider.CreateUploadSession();
+        var events = new List<string>();
+        upload.OnUploadCancelled += _ => events.Add("cancelled");
+        upload.OnUploadCompleted += (_, _) => events.Add("completed");
+        Task cancel = null;
+        upload.OnUploadProgressed += (_, _) => cancel ??= upload.CancelUpload();
+        Assert.True(await upload.Upload(local, "/fcancelled"));
+        await cancel;
+        Assert.Equal(new[] { "cancelled", "completed" }, events);
+        Assert.Single(Directory.GetFiles(BasePath("fcancelled")));
+
+        // The transfer breaks off when writing beside it fails, as a full disk would make it.
+        string file = Services.Write(Services.NewLocalFolder(), "big.bin", Services.RandomBytes(600_000));
+        var failing = provider.CreateUploadSession();
+        failing.OnUploadProgressed += (_, p) => { if (p < 100) throw new IOException("No space left on device"); };
+        string error = null;
+        failing.OnUploadFailed += (_, e) => error = e.Message;
+        Assert.False(await failing.Upload(file, "/ffailed"));
+        Assert.NotNull(error);
     }
 
     [Fact]

@@ -223,7 +223,9 @@ namespace CloudProviders.FTP.Sessions
                         if (Provider.IsSameFile(localDestination + remoteOrigin.GetRemoteFilename(), remoteOrigin).Result == false)
                         {
 
-                            CloudMeta? result = DownloadFile(remoteOrigin, localDestination, true).Result;
+                            // GetResult, unlike Result, gives a cancel as the
+                            // OperationCanceledException itself, not wrapped in an AggregateException.
+                            CloudMeta? result = DownloadFile(remoteOrigin, localDestination, true).GetAwaiter().GetResult();
                             if (result != null)
                                 meta.Add(result.Value);
                             Debug.WriteLine("File Downloaded. (" + remoteOrigin + ")");
@@ -249,7 +251,15 @@ namespace CloudProviders.FTP.Sessions
                 }
             }, downloadStopper.Token);
             downloader.Start();
-            await downloader;
+            try
+            {
+                await downloader;
+            }
+            catch (OperationCanceledException e)
+            {
+                // A cancel that comes before the task runs cancels the task itself.
+                lastError = e;
+            }
             // Clearing these fields after the worker ends is what releases a waiting
             // CancelDownload and marks the session as idle again.
             downloader = null;

@@ -47,12 +47,12 @@ namespace CloudProviders.FTP.Sessions
             Status = PollingSessionStatus.Running;
         }
         /// <summary>
-        /// Stop only acts on a running session. The wait ends when updateChecker is cleared or the
-        /// status leaves Stopping.
+        /// Stop only acts on a running or paused session. The wait ends when updateChecker is cleared
+        /// or the status leaves Stopping.
         /// </summary>
         public async Task Stop()
         {
-            if (Status != PollingSessionStatus.Running) return;
+            if (Status != PollingSessionStatus.Running && Status != PollingSessionStatus.Paused) return;
             isChecking = false;
             Status = PollingSessionStatus.Stopping;
             await Task.Run(() =>

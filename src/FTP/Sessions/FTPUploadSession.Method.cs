@@ -75,10 +75,11 @@ namespace CloudProviders.FTP.Sessions
             string remoteFile = Provider.GetFileIDRemote(remoteDestination + "/" + filename).Result;
             FtpClient client = (FtpClient)Provider.GetCloudService();
 
-            using System.IO.FileStream stream = new System.IO.FileStream(localOrigin, System.IO.FileMode.Open);
+            using System.IO.FileStream stream = new System.IO.FileStream(localOrigin, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             // File size is read once before the upload, so progress is measured against the length
-            // at the start.
-            client.UploadStream(stream, remoteFile, FtpRemoteExists.Overwrite, true, (FtpProgress progress) => Request_ProgressChanged1(progress, sizefile, progressCallback));
+            // at the start. A transfer that the server or the network fails ends with an error.
+            if (client.UploadStream(stream, remoteFile, FtpRemoteExists.Overwrite, true, (FtpProgress progress) => Request_ProgressChanged1(progress, sizefile, progressCallback)) == FtpStatus.Failed)
+                throw new CloudUploadException("The upload of '" + localOrigin + "' failed.");
             FtpListItem res = client.GetObjectInfo(remoteFile);
 
             try
@@ -88,7 +89,9 @@ namespace CloudProviders.FTP.Sessions
                 meta.ID = res.FullName;
                 meta.FileName = res.Name;
                 meta.Path = remoteDestination.FormatRemotePath();
-                meta.Hash = res.GetHashCode().ToString();
+                // The SHA-256 of the bytes sent, in lowercase hex.
+                stream.Position = 0;
+                meta.Hash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(stream));
                 meta.Size = (ulong?)res.Size;
 
                 return meta;
@@ -99,11 +102,11 @@ namespace CloudProviders.FTP.Sessions
         }
         /// <summary>
         /// percentage = TransferredBytes / size * 100. For example, 524288 of 1,048,576 bytes gives 50. A
-        /// zero-length file makes this a decimal division by zero, which throws.
+        /// zero-length file counts as wholly sent.
         /// </summary>
         private void Request_ProgressChanged1(FtpProgress obj, long sizefile, Action<decimal> progressCallback = null)
         {
-            decimal n = (decimal)obj.TransferredBytes / sizefile;
+            decimal n = sizefile == 0 ? 1 : (decimal)obj.TransferredBytes / sizefile;
             decimal percentage = n * 100;
             double k = (obj.TransferredBytes * 100);
             System.Diagnostics.Debug.WriteLine("d:\\date.txt", DateTime.Now.ToString("hh:mm:ss.fff") + obj.Progress.ToString() + " - " + obj.TransferredBytes.ToString() + "____" + k.ToString("0.00") + Environment.NewLine);
@@ -203,6 +206,8 @@ namespace CloudProviders.FTP.Sessions
                         var i = 0;
                         foreach (FileInfo file in FilesInDir)
                         {
+                            // A cancel takes effect between files.
+                            uploadStopper.Token.ThrowIfCancellationRequested();
                             if (!file.Exists)
                             {
                                 continue;
@@ -250,7 +255,15 @@ namespace CloudProviders.FTP.Sessions
                 }
             }, uploadStopper.Token);
             uploader.Start();
-            await uploader;
+            try
+            {
+                await uploader;
+            }
+            catch (OperationCanceledException e)
+            {
+                // A cancel that comes before the task runs cancels the task itself.
+                lastError = e;
+            }
             uploader = null;
             uploadStopper = null;
 
