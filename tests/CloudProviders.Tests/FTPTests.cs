@@ -100,7 +100,7 @@ public class FTPTests(Services services)
         Assert.Equal(new[] { "cancelled", "completed" }, events);
         Assert.Single(Directory.GetFiles(BasePath("fcancelled")));
 
-        // The transfer breaks off when writing beside it fails, as a full disk would make it.
+        // A progress handler whose own writing fails, on a full disk say, breaks the transfer off.
         string file = Services.Write(Services.NewLocalFolder(), "big.bin", Services.RandomBytes(600_000));
         var failing = provider.CreateUploadSession();
         failing.OnUploadProgressed += (_, p) => { if (p < 100) throw new IOException("No space left on device"); };
