@@ -1,3 +1,4 @@
+using CloudProviders.CloudHelpers;
 using CloudProviders.Interfaces;
 using CloudProviders.GoogleDrive.Misc;
 using Google.Apis.Drive.v3;
@@ -93,25 +94,25 @@ namespace CloudProviders.GoogleDrive.Sessions
             {
                 Name = filename,
                 Description = "Cloudhost file",
-                MimeType = "application/x-zip-compressed",
+                MimeType = Constants.AppZipMimeType,
                 Parents = new List<string> { await Provider.GetFileIDRemote(remoteDestination) },
             };
 
             // Next we establish the media stream
             using var stream = new System.IO.FileStream(localOrigin, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             // Last we create the Files command with its parameters and upload the file
-            var request = ((DriveService)Provider.GetCloudService()).Files.Create(fileMetadata, stream, "application/x-zip-compressed");
+            var request = ((DriveService)Provider.GetCloudService()).Files.Create(fileMetadata, stream, Constants.AppZipMimeType);
 
             request.Fields = "*";
             // 256 KiB. Drive resumable upload chunk sizes must be multiples of 256 KiB.
             request.ChunkSize = 256 * 1024;
             // Passes the local size so the handler can turn bytes sent into a percentage.
-            request.ProgressChanged += (IUploadProgress) => Request_ProgressChanged1(IUploadProgress, sizefile, progressCallback);
+            request.ProgressChanged += (progress) => Request_ProgressChanged(progress, sizefile, progressCallback);
 
-            var asd = await Task.Run(() => request.UploadAsync());
+            var upload = await Task.Run(() => request.UploadAsync());
             // A failed upload ends with its error, so Upload reports it.
-            if (asd.Status == UploadStatus.Failed)
-                throw asd.Exception;
+            if (upload.Status == UploadStatus.Failed)
+                throw upload.Exception;
 
             // If the upload produced no response body, the initializer below throws and the method
             // returns null.
@@ -138,25 +139,25 @@ namespace CloudProviders.GoogleDrive.Sessions
         /// Example: 131072 bytes sent of 524288 gives 0.25, reported as 25. A zero-byte file counts
         /// as wholly sent.
         /// </summary>
-        private void Request_ProgressChanged1(Google.Apis.Upload.IUploadProgress obj, long sizefile, Action<decimal> progressCallback = null)
+        private void Request_ProgressChanged(Google.Apis.Upload.IUploadProgress obj, long sizefile, Action<decimal> progressCallback = null)
         {
-            decimal percentage = sizefile == 0 ? 1 : (decimal)obj.BytesSent / (decimal)sizefile;
+            decimal fraction = sizefile == 0 ? 1 : (decimal)obj.BytesSent / sizefile;
 
-            decimal esaspercentage = percentage * 100;
-
-
-            double esaspercentage2 = obj.BytesSent * 100;
+            decimal percentage = fraction * 100;
 
 
-            Debug.WriteLine("d:\\date.txt", System.DateTime.Now.ToString("hh:mm:ss.fff") + obj.Status + " - " + obj.BytesSent + "____" + esaspercentage2.ToString("0.00") + Environment.NewLine);
+            double sentBytesTimes100 = obj.BytesSent * 100;
 
-            Debug.WriteLine(System.DateTime.Now.ToString("hh:mm:ss.fff")  + obj.Status + " - " + obj.BytesSent + "____" + esaspercentage2 + "<br>");
-            Debug.WriteLine(System.DateTime.Now.ToString("hh:mm:ss.fff")  + obj.Status + " - " + obj.BytesSent + "____" + esaspercentage2 + "<br>");
+
+            Debug.WriteLine("d:\\date.txt", System.DateTime.Now.ToString("hh:mm:ss.fff") + obj.Status + " - " + obj.BytesSent + "____" + sentBytesTimes100.ToString("0.00") + Environment.NewLine);
+
+            Debug.WriteLine(System.DateTime.Now.ToString("hh:mm:ss.fff")  + obj.Status + " - " + obj.BytesSent + "____" + sentBytesTimes100 + "<br>");
+            Debug.WriteLine(System.DateTime.Now.ToString("hh:mm:ss.fff")  + obj.Status + " - " + obj.BytesSent + "____" + sentBytesTimes100 + "<br>");
 
             if (progressCallback != null)
             {
                 //optional delegate call to let the remote service be cancellable
-                progressCallback(esaspercentage);
+                progressCallback(percentage);
             }
         }
 
@@ -225,7 +226,7 @@ namespace CloudProviders.GoogleDrive.Sessions
 
                             // GetResult, unlike Result, gives a cancel as the
                             // OperationCanceledException itself, not wrapped in an AggregateException.
-                            var metax = UploadFile(localOrigin, remoteDestination, (prog) =>
+                            var result = UploadFile(localOrigin, remoteDestination, (prog) =>
                             {
                                 //Cancel the upload operation when needed.
                                 uploadStopper.Token.ThrowIfCancellationRequested();
@@ -237,10 +238,10 @@ namespace CloudProviders.GoogleDrive.Sessions
 
                             Debug.WriteLine("Uploaded '" + localOrigin + "'.");
 
-                            if (metax != null)
-                                meta.Add((CloudMeta)metax);
+                            if (result != null)
+                                meta.Add((CloudMeta)result);
 
-                            OnUploadProgressed?.Invoke(this, (decimal)100);
+                            OnUploadProgressed?.Invoke(this, 100);
                         }
                         else
                         {
@@ -274,11 +275,11 @@ namespace CloudProviders.GoogleDrive.Sessions
                                 string newDestination = (remoteDestination + (System.IO.Path.GetDirectoryName(file.FullName) + "\\").LocalToRemote(localOrigin)).FormatRemotePath();
                                 // Per-byte progress is not forwarded here. Folder progress
                                 // advances once per file.
-                                var metax = UploadFile(file.FullName, newDestination, (prog) => {
+                                var result = UploadFile(file.FullName, newDestination, (prog) => {
                                 }).Result;
 
-                                if (metax != null)
-                                    meta.Add((CloudMeta)metax);
+                                if (result != null)
+                                    meta.Add((CloudMeta)result);
 
                                 Debug.WriteLine("Uploaded '" + file.FullName + "'.");
                             }
@@ -289,7 +290,7 @@ namespace CloudProviders.GoogleDrive.Sessions
 
                             // Example: with 3 files this gives 33.33, 66.67 and 100. Files skipped
                             // as already present count too.
-                            UploadProgress = (double)Decimal.Round(((decimal)100 / (decimal)files.Length) * (decimal)++done, 2);
+                            UploadProgress = (double)Decimal.Round(100m / files.Length * ++done, 2);
                             OnUploadProgressed?.Invoke(this, (decimal)UploadProgress);
                         }
                     }
