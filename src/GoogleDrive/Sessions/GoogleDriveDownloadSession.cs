@@ -210,7 +210,7 @@ namespace CloudProviders.GoogleDrive.Sessions
             downloader = new Task(() =>
             {
 
-                #region MyCode
+                #region Download Task
                 try
                 {
                     downloadStopper.Token.ThrowIfCancellationRequested();
@@ -222,11 +222,11 @@ namespace CloudProviders.GoogleDrive.Sessions
                         remoteOrigin = remoteOrigin.ToBRIDATIAFolder();
                     }
 
-                    var test = Provider.FileExistRemote(remoteOrigin).Result;
+                    bool fileExists = Provider.FileExistRemote(remoteOrigin).Result;
 
                     downloadStopper.Token.ThrowIfCancellationRequested();
 
-                    if (test)
+                    if (fileExists)
                     {
                         // Skips the transfer when the local copy already matches the remote file's
                         // hashes.
@@ -235,8 +235,8 @@ namespace CloudProviders.GoogleDrive.Sessions
 
                             // GetResult, unlike Result, gives a cancel as the
                             // OperationCanceledException itself, not wrapped in an AggregateException.
-                            var metax = DownloadFile(remoteOrigin, localDestination, true).GetAwaiter().GetResult();
-                            if (metax != null) meta.Add((CloudMeta)metax);
+                            var result = DownloadFile(remoteOrigin, localDestination, true).GetAwaiter().GetResult();
+                            if (result != null) meta.Add((CloudMeta)result);
 
                             Debug.WriteLine("File Downloaded. (" + remoteOrigin + ")");
                         }
@@ -259,7 +259,7 @@ namespace CloudProviders.GoogleDrive.Sessions
                     lastError = ex;
                     Debug.WriteLine(ex);
                 }
-                #endregion MyCode
+                #endregion Download Task
             }, downloadStopper.Token);
             
             downloader.Start();
