@@ -1,7 +1,5 @@
 using CloudProviders.FTP.Core;
 using CloudProviders.Interfaces;
-using Google;
-using Google.Apis.Drive.v3;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -73,7 +71,7 @@ namespace CloudProviders.FTP.Sessions
         {
             // Chunk size is 1024 * 1024 / 4 = 262144 bytes (256 KiB). Integer arithmetic keeps it
             // exact.
-            int chunkSize = (1024 * 1024) * 1 / 4;
+            int chunkSize = 1024 * 1024 / 4;
 
             string fileResponseId = Provider.GetFileIDRemote(origin).Result;
             FtpClient service = (FtpClient)Provider.GetCloudService();
@@ -125,10 +123,9 @@ namespace CloudProviders.FTP.Sessions
                     long from = index * chunkSize;
                     long to = from + chunkSize - 1;
 
-                    var varOrigin = System.IO.SeekOrigin.Begin;
                     // The stream is positioned first because the chunk is written at the stream's
                     // current position.
-                    file.Seek(from, varOrigin);
+                    file.Seek(from, System.IO.SeekOrigin.Begin);
                     file.Write(buffer, 0, remote.ReadAtLeast(buffer, (int)(to - from + 1), throwOnEndOfStream: false));
 
                     // Progress is reported before the chunk counter advances, so it reaches
