@@ -78,7 +78,7 @@ namespace CloudProviders.FTP.Sessions
             using System.IO.FileStream stream = new System.IO.FileStream(localOrigin, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             // File size is read once before the upload, so progress is measured against the length
             // at the start. A transfer that the server or the network fails ends with an error.
-            if (client.UploadStream(stream, remoteFile, FtpRemoteExists.Overwrite, true, (FtpProgress progress) => Request_ProgressChanged1(progress, sizefile, progressCallback)) == FtpStatus.Failed)
+            if (client.UploadStream(stream, remoteFile, FtpRemoteExists.Overwrite, true, (FtpProgress progress) => Upload_ProgressChanged(progress, sizefile, progressCallback)) == FtpStatus.Failed)
                 throw new CloudUploadException("The upload of '" + localOrigin + "' failed.");
             FtpListItem res = client.GetObjectInfo(remoteFile);
 
@@ -104,14 +104,14 @@ namespace CloudProviders.FTP.Sessions
         /// percentage = TransferredBytes / size * 100. For example, 524288 of 1,048,576 bytes gives 50. A
         /// zero-length file counts as wholly sent.
         /// </summary>
-        private void Request_ProgressChanged1(FtpProgress obj, long sizefile, Action<decimal> progressCallback = null)
+        private void Upload_ProgressChanged(FtpProgress obj, long sizefile, Action<decimal> progressCallback = null)
         {
-            decimal n = sizefile == 0 ? 1 : (decimal)obj.TransferredBytes / sizefile;
-            decimal percentage = n * 100;
-            double k = (obj.TransferredBytes * 100);
-            System.Diagnostics.Debug.WriteLine("d:\\date.txt", DateTime.Now.ToString("hh:mm:ss.fff") + obj.Progress.ToString() + " - " + obj.TransferredBytes.ToString() + "____" + k.ToString("0.00") + Environment.NewLine);
-            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("hh:mm:ss.fff") + obj.Progress.ToString() + " - " + obj.TransferredBytes.ToString() + "____" + k.ToString() + "<br>");
-            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("hh:mm:ss.fff") + obj.Progress.ToString() + " - " + obj.TransferredBytes.ToString() + "____" + k.ToString() + "<br>");
+            decimal fraction = sizefile == 0 ? 1 : (decimal)obj.TransferredBytes / sizefile;
+            decimal percentage = fraction * 100;
+            double sentBytesTimes100 = obj.TransferredBytes * 100;
+            System.Diagnostics.Debug.WriteLine("d:\\date.txt", DateTime.Now.ToString("hh:mm:ss.fff") + obj.Progress.ToString() + " - " + obj.TransferredBytes.ToString() + "____" + sentBytesTimes100.ToString("0.00") + Environment.NewLine);
+            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("hh:mm:ss.fff") + obj.Progress.ToString() + " - " + obj.TransferredBytes.ToString() + "____" + sentBytesTimes100.ToString() + "<br>");
+            System.Diagnostics.Debug.WriteLine(DateTime.Now.ToString("hh:mm:ss.fff") + obj.Progress.ToString() + " - " + obj.TransferredBytes.ToString() + "____" + sentBytesTimes100.ToString() + "<br>");
             if (progressCallback != null)
             {
                 progressCallback(percentage);
@@ -199,10 +199,10 @@ namespace CloudProviders.FTP.Sessions
                     }
                     else if (Directory.Exists(localOrigin))
                     {
-                        DirectoryInfo directories = new DirectoryInfo(localOrigin);
+                        DirectoryInfo directory = new DirectoryInfo(localOrigin);
                         // The list is taken once up front. Files removed afterwards are skipped by
                         // the Exists check, and they still count in the total used for progress.
-                        FileInfo[] FilesInDir = directories.GetFiles("*", System.IO.SearchOption.AllDirectories);
+                        FileInfo[] FilesInDir = directory.GetFiles("*", System.IO.SearchOption.AllDirectories);
                         var i = 0;
                         foreach (FileInfo file in FilesInDir)
                         {
@@ -215,15 +215,13 @@ namespace CloudProviders.FTP.Sessions
                             }
                             // The remote folder mirrors the file's local subfolder relative to
                             // localOrigin, appended to remoteDestination.
-                            var j = remoteDestination + $"{Path.GetDirectoryName(file.FullName)}\\".LocalToRemote(localOrigin);
-                            var filef = $@"{j}/{file.Name}".FormatRemotePath();
-                            if (Provider.IsSameFile(file.FullName, filef).Result == false)
+                            var newDestination = remoteDestination + $"{Path.GetDirectoryName(file.FullName)}\\".LocalToRemote(localOrigin);
+                            var newRemotePath = $@"{newDestination}/{file.Name}".FormatRemotePath();
+                            if (Provider.IsSameFile(file.FullName, newRemotePath).Result == false)
                             {
-                                Debug.WriteLine($"{file.FullName} || '{filef}'");
+                                Debug.WriteLine($"{file.FullName} || '{newRemotePath}'");
                                 Debug.WriteLine("Uploading '" + file.FullName + "'...");
-                                var vv = j.FormatRemotePath();
-
-                                CloudMeta? result = UploadFile(file.FullName, vv, (prog) =>
+                                CloudMeta? result = UploadFile(file.FullName, newDestination.FormatRemotePath(), (prog) =>
                                 {
                                 }).Result;
                                 if (result != null)
@@ -236,7 +234,7 @@ namespace CloudProviders.FTP.Sessions
                             // Progress counts files, not bytes, rounded to 2 places. With 3 files
                             // it reports 33.33, 66.67 and 100. The counter advances for skipped
                             // files too.
-                            UploadProgress = Convert.ToDouble(Decimal.Round((Decimal)((Decimal)100 / FilesInDir.Length * ++i), 2));
+                            UploadProgress = Convert.ToDouble(Decimal.Round(100m / FilesInDir.Length * ++i, 2));
                             OnUploadProgressed?.Invoke(this, (decimal)UploadProgress);
                         }
                     }
