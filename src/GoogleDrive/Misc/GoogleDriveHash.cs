@@ -24,10 +24,10 @@ public static class GoogleDriveHash
         byte[] hash = SHA256.Create().ComputeHash(data);
         return string.Concat(hash.Select(b => b.ToString("x2")));
     }
-    private static string QuickXoR(byte[] data)
+    private static string QuickXor(byte[] data)
     {
-        QuickXorHash crc32 = new QuickXorHash();
-        byte[] hash = crc32.ComputeHash(data);
+        QuickXorHash quickXor = new QuickXorHash();
+        byte[] hash = quickXor.ComputeHash(data);
         return string.Concat(hash.Select(b => b.ToString("x2")));
     }
 
@@ -52,7 +52,7 @@ public static class GoogleDriveHash
             if (Sha256(data).ToLower() == hashes.Sha256Hash.ToLower()) return true;
 
         if (!string.IsNullOrEmpty(hashes.QuickXorHash))
-            if (QuickXoR(data).ToLower() == hashes.QuickXorHash.ToLower()) return true;
+            if (QuickXor(data).ToLower() == hashes.QuickXorHash.ToLower()) return true;
 
 
         return false;
