@@ -11,14 +11,12 @@ namespace CloudProviders.CloudHelpers
         /// </summary>
         public static string GetResourceText(string resourceName)
         {
-            Assembly _assembly = Assembly.GetExecutingAssembly();
-            Stream resource = _assembly.GetManifestResourceStream(resourceName);
+            Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
             if (resource != null)
             {
                 using (StreamReader reader = new StreamReader(resource))
                 {
-                    string fileContents = reader.ReadToEnd();
-                    return fileContents;
+                    return reader.ReadToEnd();
                 }
             }
             else

@@ -112,8 +112,7 @@ namespace CloudProviders.OneDrive.Core
                         // Strips the fixed prefix and suffix to leave the MD5 part for comparison.
                         string value = f.Name.TrimStart(prefix);
                         value = value.TrimEnd(suffix);
-                        string valueTest = remoteDirectory.ToMD5();
-                        if (value == valueTest)
+                        if (value == remoteDirectory.ToMD5())
                         {             
                             try
                             {
@@ -162,8 +161,7 @@ namespace CloudProviders.OneDrive.Core
 
                     string value = f.Name.TrimStart(prefix);
                     value = value.TrimEnd(suffix);
-                    string valueTest = remoteDirectory.ToMD5();
-                    if (value == valueTest)
+                    if (value == remoteDirectory.ToMD5())
                     {
                         return true;
                     }
@@ -204,8 +202,7 @@ namespace CloudProviders.OneDrive.Core
 
                             string value = f.Name.TrimStart(prefix);
                             value = value.TrimEnd(suffix);
-                            string valueTest = remoteDirectory.ToMD5();
-                            if (value == valueTest)
+                            if (value == remoteDirectory.ToMD5())
                             {
                                 File.Delete(f.FullName);
                                 break;
