@@ -10,7 +10,7 @@ namespace CloudProviders.Interfaces
         bool AuthOnError { get; set; }
         Task Auth();
         Task<bool> IsLoggedIn();
-        /// <summary>The provider's own client (GraphServiceClient, DriveService, AsyncFtpClient).</summary>
+        /// <summary>The provider's own client (GraphServiceClient, DriveService, FtpClient).</summary>
         object GetCloudService();
         /// <summary>The ID of a remote file or folder, or null when there is none.</summary>
         Task<string> GetFileIDRemote(string remotePath);
