@@ -105,7 +105,7 @@ namespace CloudProviders.GoogleDrive.Sessions
 
             request.Fields = "*";
             // 256 KiB. Drive resumable upload chunk sizes must be multiples of 256 KiB.
-            request.ChunkSize = 256 * 1024;
+            request.ChunkSize = ResumableUpload.MinimumChunkSize;
             // Passes the local size so the handler can turn bytes sent into a percentage.
             request.ProgressChanged += (progress) => Request_ProgressChanged(progress, sizefile, progressCallback);
 
